@@ -61,6 +61,29 @@ public static class GameDiscovery
             return OrderInstallations(discovered.Values);
         }, token);
 
+    /// <summary>Клієнт, коренем якого є папка або один з її предків; інакше null.</summary>
+    public static GameInstallation? TryResolve(string folder, bool allowPortableFallback)
+    {
+        if (string.IsNullOrWhiteSpace(folder) || !Path.IsPathFullyQualified(folder)) return null;
+        for (var current = Path.GetFullPath(folder); current is not null; current = Path.GetDirectoryName(current))
+            if (GameInstallationService.IsClientRoot(current))
+                return CreateFromRoot(current);
+        return allowPortableFallback ? CreateFromRoot(folder) : null;
+    }
+
+    /// <summary>Папка як клієнт; якщо це не клієнт або патч не визначено, причина стоїть у PatchError.</summary>
+    public static GameInstallation CreateFromRoot(string root)
+    {
+        try
+        {
+            return GameInstallationService.Inspect(root, requireModsDirectory: false);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            return new GameInstallation(Path.GetFullPath(root), "", "") { PatchError = error.Message };
+        }
+    }
+
     private static void ReadRegisteredClients(
         GameCenterRegistration registration,
         IDictionary<string, GameCenterRegistration> candidates,

@@ -87,6 +87,35 @@ public static class GameInstallationService
         return new GameInstallation(root, selected.Path, selected.Version);
     }
 
+    /// <summary>
+    /// Перевіряє папку клієнта та знаходить поточну папку патча. Без requireModsDirectory помилку
+    /// патча повертає як PatchError з порожніми полями патча.
+    /// </summary>
+    public static GameInstallation Inspect(string root, bool requireModsDirectory = true)
+    {
+        if (string.IsNullOrWhiteSpace(root) || !Path.IsPathFullyQualified(root))
+            throw new GameInstallationException("Шлях до клієнта гри має бути повним.");
+        var full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        if (full.Length == 0) full = Path.GetPathRoot(Path.GetFullPath(root))!;
+        if (!IsClientRoot(full))
+            throw new GameInstallationException("У вибраній папці не знайдено клієнт World of Tanks.");
+        GamePathSafety.EnsureNoReparseAncestors(full);
+        var clientType = ReadClientType(full);
+        try
+        {
+            return ResolvePatch(full) with { ClientType = clientType };
+        }
+        catch (GameInstallationException error) when (!requireModsDirectory)
+        {
+            return new GameInstallation(full, "", "") { PatchError = error.Message, ClientType = clientType };
+        }
+    }
+
+    /// <summary>Корінь клієнта містить game_info.xml або виконуваний файл гри.</summary>
+    internal static bool IsClientRoot(string path) =>
+        File.Exists(Path.Combine(path, "game_info.xml")) || File.Exists(Path.Combine(path, "WorldOfTanks.exe"))
+        || File.Exists(Path.Combine(path, "win64", "WorldOfTanks.exe"));
+
     /// <summary>Перевіряє, що WorldOfTanks.exe з цього клієнта зараз не запущений.</summary>
     public static void CheckNotRunning(GameInstallation installation, bool anyClient = false)
     {

@@ -168,12 +168,12 @@ public static class InstallRecovery
         ArgumentNullException.ThrowIfNull(game);
         ArgumentNullException.ThrowIfNull(store);
         ct.ThrowIfCancellationRequested();
-        var verified = GameInstallationService.Inspect(game.RootPath, checkLauncherProfiles: true);
+        var verified = GameInstallationService.Inspect(game.RootPath, true);
         // The patch path is derived again from the game root, so a stale or altered path on the
         // passed object is refused.
         if (!SamePath(verified.PatchPath, game.PatchPath))
             throw new GameInstallationException("Папка гри або патча змінилася. Повторіть встановлення.");
-        GameInstallationService.CheckNotRunning(verified, gameOnly: false);
+        GameInstallationService.CheckNotRunning(verified, anyClient: false);
         var root = RequireRoot(verified.PatchPath);
         if (!File.Exists(WithinRoot(root, JournalFilename))) return false;
         var recoveryJournal = Read(root);
@@ -189,7 +189,7 @@ public static class InstallRecovery
         ArgumentNullException.ThrowIfNull(game);
         ArgumentNullException.ThrowIfNull(store);
         ct.ThrowIfCancellationRequested();
-        var verified = GameInstallationService.Inspect(game.RootPath, checkLauncherProfiles: true);
+        var verified = GameInstallationService.Inspect(game.RootPath, true);
         if (!SamePath(verified.PatchPath, game.PatchPath))
             throw new GameInstallationException("Папка гри або патча змінилася. Повторіть встановлення.");
         var root = RequireRoot(verified.PatchPath);

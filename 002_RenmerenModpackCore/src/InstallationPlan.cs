@@ -1,4 +1,3 @@
-using Renmeren.Modpack.Core.Installation;
 namespace Renmeren.Modpack.Core;
 /// <summary>
 /// Summary of the changes.
@@ -51,8 +50,8 @@ public sealed record InstallationPlan(
             if (available < volume.RequiredBytes)
             {
                 // The purpose depends on whether this volume holds the game's patch path: a
-                // shortfall there is reported as game storage, any other volume as temporary
-                // storage.
+                // shortfall there is reported as game storage, any other volume as the modpack's
+                // service files.
                 throw new DiskSpaceException(
                     volume.Root,
                     volume.RequiredBytes,
@@ -62,7 +61,7 @@ public sealed record InstallationPlan(
                         InstallationPlanner.VolumeRoot(
                             Game.PatchPath))
                     ? StoragePurpose.Game
-                    : StoragePurpose.Temporary);
+                    : StoragePurpose.Service);
             }
         }
     }

@@ -40,7 +40,7 @@ public sealed class OnDemandUpdate
         }
         var scan = await ScanAsync(game, catalog, ct).ConfigureAwait(false);
         var mods = Mods(catalog, scan);
-        _transfer.ValidateUpdateDestination(mods, game.PatchPath, scan.Updates);
+        _transfer.ValidateReinstallDestination(mods, game.PatchPath, scan.Updates);
         // Paths are compared case-insensitively, so two installed paths differing only in case
         // would make Add throw on the duplicate key.
         var originals = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -72,7 +72,7 @@ public sealed class OnDemandUpdate
         // Checked again just before installing, since the game could have started during the
         // hashing and validation above.
         GameInstallationService.CheckNotRunning(game);
-        await _transfer.InstallUpdatesAsync(job.Packages, game.PatchPath, job.Scan.Updates, progress, ct, InstallReceiptMode.Update).ConfigureAwait(false);
+        await _transfer.InstallReinstallAsync(job.Packages, game.PatchPath, job.Scan.Updates, progress, ct, InstallReceiptMode.Update).ConfigureAwait(false);
         await _transfer.VerifyInstalledAsync(job.Packages, game.PatchPath, progress, ct).ConfigureAwait(false);
         await InstallRecovery.CompleteReceiptAsync(game, _store, ct).ConfigureAwait(false);
     }

@@ -84,9 +84,9 @@ public sealed class PatchMigration
             // The game is checked before each file, not once, because it could be started during a
             // long migration.
             GameInstallationService.CheckNotRunning(
-                GameInstallationService.Inspect(_journal.Root, isolatedLock: true), lockLauncher: false);
+                GameInstallationService.Inspect(_journal.Root, true));
             if (!await InstallationPlanner
-                    .MatchesAsync(move.Source, move.Sha256, move.Size, verifyContent: true, ct).ConfigureAwait(false))
+                    .MatchesAsync(move.Source, move.Sha256, move.Size, true, ct).ConfigureAwait(false))
             {
                 throw new IOException("Файл попереднього патча змінився. Повторіть встановлення.");
             }
@@ -120,7 +120,7 @@ public sealed class PatchMigration
         {
             if (!await InstallationPlanner
                 .MatchesAsync(Path.Combine(_journal.Target, file.Filename), file.Sha256,
-                    file.Size, verifyContent: true, ct).ConfigureAwait(false))
+                    file.Size, true, ct).ConfigureAwait(false))
             {
                 throw new IOException("Встановлення не пройшло перевірку. Попередні патчі не очищено.");
             }
@@ -145,15 +145,15 @@ public sealed class PatchMigration
         }
 
         GameInstallation game =
-            GameInstallationService.Inspect(_journal.Root, isolatedLock: true);
-        GameInstallationService.CheckNotRunning(game, lockLauncher: false);
+            GameInstallationService.Inspect(_journal.Root, true);
+        GameInstallationService.CheckNotRunning(game);
         // The files are checked again because they may have changed between commit and a later
         // recovery run.
         foreach (FinalFile file in _journal.Finals)
         {
             if (!await InstallationPlanner
                 .MatchesAsync(Path.Combine(_journal.Target, file.Filename), file.Sha256,
-                    file.Size, verifyContent: true, ct).ConfigureAwait(false))
+                    file.Size, true, ct).ConfigureAwait(false))
             {
                 throw new IOException("Встановлені файли змінилися. Очищення попередніх патчів зупинено.");
             }
@@ -162,7 +162,7 @@ public sealed class PatchMigration
         if (_journal.CleanPrevious)
         {
             await GameCleanup.ExecuteAsync(
-                game, new CleanupOptions(DryRun: false, DesktopShortcut: true),
+                game, new CleanupOptions(false, true, false, false),
                 ct).ConfigureAwait(false);
         }
         else
@@ -172,7 +172,7 @@ public sealed class PatchMigration
                 ct.ThrowIfCancellationRequested();
                 if (await InstallationPlanner.MatchesAsync(
                     file.Path, file.Sha256, default,
-                    verifyContent: true, ct).ConfigureAwait(false))
+                    true, ct).ConfigureAwait(false))
                 {
                     File.Delete(file.Path);
                 }
@@ -196,7 +196,7 @@ public sealed class PatchMigration
         }
 
         GameInstallationService.CheckNotRunning(
-            GameInstallationService.Inspect(_journal.Root, isolatedLock: true), lockLauncher: false);
+            GameInstallationService.Inspect(_journal.Root, true));
         // Moves are undone in reverse order of how they were made.
         foreach (Move move in _journal.Moves.Reverse())
         {
@@ -284,7 +284,7 @@ public sealed class PatchMigration
             throw new InvalidDataException("Некоректний журнал перенесення.");
         }
 
-        GameInstallation root = GameInstallationService.Inspect(_journal.Root, isolatedLock: true);
+        GameInstallation root = GameInstallationService.Inspect(_journal.Root, true);
         // If the current patch folder has changed since the journal was written, all saved
         // destinations are stale.
         if (!InstallationPlanner.Same(root.PatchPath, _journal.Target))
