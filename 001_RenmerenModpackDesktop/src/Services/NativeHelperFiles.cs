@@ -32,7 +32,7 @@ internal static class NativeHelperFiles
         if (existingOnly && !File.Exists(destination)) return destination;
         // One extra MiB is required on top of the payload as headroom; checked arithmetic makes an
         // overflow throw instead of wrapping.
-        DiskSpace.Require(directory, checked(payload.LongLength + 1024 * 1024), StoragePurpose.SupportFile);
+        DiskSpace.Require(directory, checked(payload.LongLength + 1024 * 1024), StoragePurpose.Service);
         Directory.CreateDirectory(directory);
         // The temporary name starts with a dot and holds a GUID, so parallel writers never collide
         // and FileMode.CreateNew never opens an existing file.

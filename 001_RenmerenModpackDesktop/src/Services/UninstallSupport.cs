@@ -18,6 +18,10 @@ internal static class UninstallSupport
 {
     internal const string RegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RenmerenModpack";
 
+    /// <summary>Деінсталяцію пропонують, коли модпак уже записав встановлення або зберіг його час.</summary>
+    internal static bool CanOffer(SelectionStore store, SavedSelection? saved) =>
+        UninstallInventory.HasRecordedInstall(store) || saved?.InstalledAt is not null;
+
     internal static string ExecutablePath(SelectionStore store)
     {
         return Path.Combine(store.Root, "uninstall.exe");

@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             _game = listedGames[i];
             // The page is rebuilt only after resolution completes, so the rebuilt page reflects
             // the newly resolved client state.
-            await ResolveGameAsync(_game, retainSelection: true, _updateMode);
+            await SelectGameClientAsync(_game);
             // Rebuilding rather than patching controls keeps the badge, notes, cleanup options and
             // Continue state consistent with the new _game.
             ShowFolderPage();
@@ -116,22 +116,23 @@ public partial class MainWindow : Window
         }
         var browse = Button("Огляд…", async () =>
         {
-            var dialog = new OpenFolderDialog { Title = "Оберіть папку клієнта World of Tanks" };
-            if (_game is not null) dialog.Directory = _game.RootPath;
-            // The dialog opens in the parent of the current root, so sibling client folders are
+            // The picker opens in the parent of the current root, so sibling client folders are
             // visible; trailing separators are trimmed first because GetDirectoryName of
-            // "C:\Games\WoT\" would return the folder itself. If there is no parent, the root set
-            // just before stays.
-            var parent = _game?.RootPath;
-            if (!string.IsNullOrWhiteSpace(parent))
-                parent = Path.GetDirectoryName(parent.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-            if (!string.IsNullOrWhiteSpace(parent)) dialog.Directory = parent;
-            var result = await dialog.ShowAsync(this);
+            // "C:\Games\WoT\" would return the folder itself. Without a parent, the root itself is used.
+            var start = _game?.RootPath;
+            if (!string.IsNullOrWhiteSpace(start))
+                start = Path.GetDirectoryName(start.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? start;
+            var folders = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+            {
+                Title = "Оберіть папку клієнта World of Tanks",
+                SuggestedStartLocation = string.IsNullOrWhiteSpace(start) ? null : await StorageProvider.TryGetFolderFromPathAsync(new Uri(start))
+            });
+            var result = folders.Count > 0 ? Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(folders[0]) : null;
             if (!string.IsNullOrWhiteSpace(result))
             {
                 // Portable fallback is off, so an arbitrary folder is not accepted as a client
                 // unless discovery recognises it.
-                var selected = GameInstallationDiscovery.TryResolve(result, allowPortableFallback: false);
+                var selected = GameDiscovery.TryResolve(result, allowPortableFallback: false);
                 if (selected is null && _game?.PatchError is null) _games = [_game];
                 else if (selected is not null)
                 {
@@ -144,8 +145,8 @@ public partial class MainWindow : Window
                 // that root, then the current one, and only then builds a client from the raw
                 // folder.
                 _game = selected ?? _games.FirstOrDefault(g => string.Equals(g.RootPath, result, StringComparison.OrdinalIgnoreCase))
-                    ?? _game ?? GameInstallationDiscovery.CreateFromRoot(result);
-                _ = ResolveGameAsync(_game, retainSelection: true, _updateMode);
+                    ?? _game ?? GameDiscovery.CreateFromRoot(result);
+                _ = SelectGameClientAsync(_game);
                 ShowFolderPage();
             }
         });
@@ -273,7 +274,7 @@ public partial class MainWindow : Window
         AddCloseGameAction(navigation, status);
         // After the user chose to reinstall, the left button returns to the update choice;
         // otherwise it reloads the catalog bypassing any cached copy.
-        var back = _reinstallChosen ? Button("← Назад", ShowUpdateChoice) : Button(_catalog is null ? "Завантажити каталог" : "Оновити каталог", () => _ = RetryAsync(forceFresh: true));
+        var back = _reinstallChosen ? Button("← Назад", () => { _reinstallChosen = false; ShowFolderPage(); }) : Button(_catalog is null ? "Завантажити каталог" : "Оновити каталог", () => _ = LoadCatalogAsync());
         if (_reinstallChosen) back.Name = "BackToUpdateChoice";
         back.MinHeight = 48;
         Grid.SetColumn(back, 1);

@@ -346,7 +346,7 @@ public partial class MainWindow : Window
     {
         var launcher = SelectedGameCenterLauncher();
         // A null launcher is treated as non-Steam, so the button still reads "Game Center".
-        var isSteam = launcher?.Kind == GameCenterKind.SteamLegacy;
+        var isSteam = launcher?.Kind == GameCenterKind.Steam;
         var result = CompletionButton(isSteam ? "GC for Steam" : "Game Center",
             OpenGameCenter, PlatformIcon.Create(isSteam ? "gamecenter-steam" : "gamecenter"));
         result.Name = "OpenGameCenter";
@@ -354,7 +354,7 @@ public partial class MainWindow : Window
     }
 
     private System.Diagnostics.ProcessStartInfo GameCenterStartInfo(GameCenterLauncher launcher) =>
-        launcher.Kind == GameCenterKind.SteamLegacy
+        launcher.Kind == GameCenterKind.Steam
             ? new System.Diagnostics.ProcessStartInfo("steam://run/1407200") { UseShellExecute = true }
             : new System.Diagnostics.ProcessStartInfo(launcher.ExecutablePath)
             { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(launcher.ExecutablePath) };

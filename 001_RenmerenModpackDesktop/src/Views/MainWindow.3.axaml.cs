@@ -76,13 +76,13 @@ public partial class MainWindow : Window
             square2.Children.Add(square);
             if (mod.Screenshots.Count > 1)
             {
-                var left = IconButton("left", () => ShowSlideAsync(_slide - 1));
+                var left = IconButton("left", ShowPreviousSlide);
                 left.Classes.Add("leftArrow");
                 left.HorizontalAlignment = HorizontalAlignment.Left;
                 left.VerticalAlignment = VerticalAlignment.Center;
                 Grid.SetColumnSpan(left, 2);
                 square2.Children.Add(left);
-                var right = IconButton("right", () => ShowSlideAsync(_slide + 1));
+                var right = IconButton("right", ShowNextSlide);
                 right.Classes.Add("rightArrow");
                 right.HorizontalAlignment = HorizontalAlignment.Right;
                 right.VerticalAlignment = VerticalAlignment.Center;
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
         title.Children.Add(titleText);
         if (mod.AudioPreviews.Count > 0)
         {
-            var listen = IconButton("speaker", () => ToggleAudioAsync(mod));
+            var listen = IconButton("speaker", () => _ = PlayRandomAudioAsync(mod));
             title.Children.Add(listen);
             // This is not a separate custom slider: Avalonia's Fluent Slider
             // contributes the native light/dark thumb, track and focus visuals.
@@ -155,13 +155,7 @@ public partial class MainWindow : Window
                 Width = 96,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            volume.PropertyChanged += (_, change) =>
-            {
-                // PropertyChanged fires for every Slider property, so only value changes go on to
-                // set the volume.
-                if (change.Property == Slider.ValueProperty && change.NewValue is double value)
-                    _media.Volume = (float)value;
-            };
+            ConfigureVolumeControl(volume);
             title.Children.Add(volume);
         }
         header.Children.Add(title);
@@ -210,13 +204,13 @@ public partial class MainWindow : Window
         var minimize = Button("", () => WindowState = WindowState.Minimized, "caption");
         minimize.Theme = (Avalonia.Styling.ControlTheme)Application.Current!.Resources["CaptionButton"]!;
         minimize.Content = UiIcon.Create("minimize", 16);
-        WindowDecorationProperties.SetElementRole(minimize, WindowDecorationsElementRole.SystemButton);
+        WindowDecorationProperties.SetElementRole(minimize, WindowDecorationsElementRole.User);
         // Maximize is shown disabled so the caption keeps its three-button layout.
         var maximize = Button("", () => { }, "caption");
         maximize.Theme = (Avalonia.Styling.ControlTheme)Application.Current!.Resources["CaptionButton"]!;
         maximize.Content = UiIcon.Create("maximize", 16);
         maximize.IsEnabled = false;
-        WindowDecorationProperties.SetElementRole(maximize, WindowDecorationsElementRole.SystemButton);
+        WindowDecorationProperties.SetElementRole(maximize, WindowDecorationsElementRole.User);
         var close = Button("", Close, "caption");
         close.Name = "CaptionClose";
         // Close buttons are collected because AddChrome can add caption buttons to more than one
@@ -224,7 +218,7 @@ public partial class MainWindow : Window
         _captionCloseButtons.Add(close);
         close.Theme = (Avalonia.Styling.ControlTheme)Application.Current!.Resources["CloseCaptionButton"]!;
         close.Content = UiIcon.Create("close", 16);
-        WindowDecorationProperties.SetElementRole(close, WindowDecorationsElementRole.SystemButton);
+        WindowDecorationProperties.SetElementRole(close, WindowDecorationsElementRole.User);
         target.Children.Add(minimize);
         target.Children.Add(maximize);
         target.Children.Add(close);
@@ -390,10 +384,10 @@ public partial class MainWindow : Window
             false,
             "Перевстановити моди",
             "Перейти до нового встановлення всього модпаку.",
-            ("catalog", "Повний каталог усіх доступних модів."),
+            [("catalog", "Повний каталог усіх доступних модів."),
             ("history", "Збережено вибір попереднього встановлення."),
             ("check", "Опційне очищення папок модів, конфігурацій, логів і реплеїв."),
-            ("download", "Встановлення обраних модів та їхніх залежностей."),
+            ("download", "Встановлення обраних модів та їхніх залежностей.")],
             () => { _updateCheck?.Cancel(); _reinstallChosen = true; Notice(null); ShowFolderPage(); },
             out _);
         options.Children.Add(reinstall);
@@ -404,10 +398,10 @@ public partial class MainWindow : Window
             true,
             "Перевірити оновлення",
             "Сканувати встановлені моди на наявність нових версій.",
-            ("search", "Порівняння з актуальними версіями."),
+            [("search", "Порівняння з актуальними версіями."),
             ("list", "Список модів, для яких доступне оновлення."),
             ("download", "Встановлення в один клік."),
-            ("shield", "Збереження конфігурацій та інших встановлених модів."),
+            ("shield", "Збереження конфігурацій та інших встановлених модів.")],
             async () => await CheckInstalledUpdatesAsync(check!, status),
             out check);
         Grid.SetColumn(update, 1);

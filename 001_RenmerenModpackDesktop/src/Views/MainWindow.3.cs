@@ -379,7 +379,7 @@ public partial class MainWindow : Window
             _transferPercent!.Text = "0%";
             if (downloaded.Count > 0)
             {
-                await transfer.InstallReinstallAsync(downloaded, _target, replacements ?? Array.Empty<InstalledUpdateItem>(), progress, token, InstallReceiptMode.Merge);
+                await transfer.InstallReinstallAsync(downloaded, _target, replacements ?? Array.Empty<InstalledUpdateItem>(), progress, token, InstallReceiptMode.Full);
             }
             // Reused files are not copied by InstallReinstallAsync, so their install progress is
             // likewise reported as complete.

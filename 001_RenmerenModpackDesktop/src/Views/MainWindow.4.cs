@@ -357,30 +357,12 @@ public partial class MainWindow : Window
         return dialog;
     }
 
-    private async Task<string?> RecordInstalledPackagesAsync(IReadOnlyList<Renmeren.Modpack.Core.PreparedPackage> packages, bool updateOnly = false)
-    {
-        // Returns null when there is nothing to report. A string is a warning for the user that
-        // the mods were installed but not recorded.
-        if (_saved is null || _game is null) return null;
-        try
-        {
-            var jarInstalled = await Task.Run(() => Directory.Exists(ClientRoot(_game.CratePath, "mods")));
-            var installations = new InstalledPackageService(_store);
-            var records = await Task.Run(() => installations.RecordInstalledPackages(packages, _game.CratePath, updateOnly, jarInstalled), _lifetime.Token);
-            // Keys are stored in ordinal order so the saved list is deterministic.
-            _saved = _saved with { PreinstalledModKeys = records.Select(record => record.Key).Order(StringComparer.Ordinal).ToArray() };
-            // The current game entry replaces its match in _games by root and crate path, keeping
-            // the list consistent with _game.
-            _games = _games.Select(game => game.RootPath == _game.RootPath && game.CratePath == _game.CratePath ? _game : game).ToList();
-            return null;
-        }
-        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { return null; }
-        catch (Exception exception)
-        {
-            InstallerLog.Error("record-installation", exception);
-            return "Моди встановлено, але інформацію про встановлені пакети не вдалося зберегти.";
-        }
-    }
+    /// <summary>
+    /// Returns null when there is nothing to report. A string is a warning for the user that the
+    /// mods were installed but not recorded.
+    /// </summary>
+    private Task<string?> RecordInstalledPackagesAsync(IReadOnlyList<Renmeren.Modpack.Core.PreparedPackage> packages, bool updateOnly = false) =>
+        CompleteInstallationAsync(packages, updateOnly);
     /// <summary>
     /// Cancels pending update checks and clears every update and reinstall choice so the next run
     /// starts from a fresh decision.

@@ -140,9 +140,9 @@ public partial class MainWindow:Window
    _transferMessage!.Text="Замінюємо лише попередні файли модів зі списку.";
    foreach(var row in _transferRows.Values){row.Bytes=0;row.Done=false;row.Bar.IsIndeterminate=false;row.Bar.Value=0;row.Percent.Text="0%";row.Status.Text="Очікування…";}
    _transferTotal!.Value=0;_transferPercent!.Text="0%";
-   // BackupModsOnly keeps copies only of mod files, so other files and settings in the folder stay
+   // Update mode keeps copies only of mod files, so other files and settings in the folder stay
    // as they are.
-   await transfer.InstallReinstallAsync(packages,_target,await ReinstallCandidatesAsync(plan,token),progress,token,InstallReceiptMode.BackupModsOnly);
+   await transfer.InstallReinstallAsync(packages,_target,await ReinstallCandidatesAsync(plan,token),progress,token,InstallReceiptMode.Update);
    await VerifyInstalledTransferAsync(transfer,packages,token);
    // Receipt recording runs after verification, and its warning is shown without failing the
    // completed update.
@@ -150,7 +150,7 @@ public partial class MainWindow:Window
    FinishTransfer("Моди оновлено. Інші файли та налаштування збережено.",true);
    if(receiptWarning!=null)Notice(receiptWarning);
   }catch(OperationCanceledException) when(token.IsCancellationRequested)
-  {FinishTransfer("Оновлення скасовано. Завантажені файли збережено для повторної спроби.");}
+  {FinishTransfer("Оновлення скасовано. Завантажені файли збережено для повторної спроби.",false);}
   catch(Exception ex){InstallerLog.Error("update-install",ex);FinishTransfer(ex.Message,false,ex is RunningGameException);}
  }
  private async Task VerifyInstalledTransferAsync(PackageTransfer transfer,IReadOnlyList<PreparedPackage> packages,CancellationToken token)
@@ -233,7 +233,7 @@ public partial class MainWindow:Window
    if(File.Exists(Path.Combine(_target,".renmeren-install-recovery.json")))
     await transfer.RepairCommittedAsync(packages,_target,progress,token);
    else
-    await transfer.InstallReinstallAsync(packages,_target,replacements,progress,token,retry.Update?InstallReceiptMode.BackupModsOnly:InstallReceiptMode.BackupAll);
+    await transfer.InstallReinstallAsync(packages,_target,replacements,progress,token,retry.Update?InstallReceiptMode.Update:InstallReceiptMode.Full);
    await VerifyInstalledTransferAsync(transfer,packages,token);
    if(retry.Update)
    {
@@ -244,7 +244,7 @@ public partial class MainWindow:Window
    else await CompleteInstalledTransferAsync(retry.Plan,packages);
   }
   catch(OperationCanceledException) when(token.IsCancellationRequested)
-  {FinishTransfer("Операцію скасовано. Завантажені файли збережено для повторної спроби.");}
+  {FinishTransfer("Операцію скасовано. Завантажені файли збережено для повторної спроби.",false);}
   catch(Exception ex){InstallerLog.Error("verification-retry",ex);FinishTransfer(ex.Message,false,ex is RunningGameException);}
  }
 }

@@ -14,6 +14,25 @@ namespace Renmeren.Modpack.Desktop.Views
 {
     public partial class MainWindow : Window
     {
+        private Grid TwitchHeaderHost = null!, StartupHost = null!, ShellGrid = null!, PageHost = null!, FooterHost = null!;
+        private Border NoticeHost = null!;
+        private TextBlock NoticeText = null!;
+        private StackPanel WindowButtons = null!;
+
+        /// <summary>Builds the layout and takes its named parts from the window's name scope.</summary>
+        private void InitializeComponent()
+        {
+            BuildLayout();
+            TwitchHeaderHost = this.Get<Grid>("TwitchHeaderHost");
+            StartupHost = this.Get<Grid>("StartupHost");
+            ShellGrid = this.Get<Grid>("ShellGrid");
+            PageHost = this.Get<Grid>("PageHost");
+            FooterHost = this.Get<Grid>("FooterHost");
+            NoticeHost = this.Get<Border>("NoticeHost");
+            NoticeText = this.Get<TextBlock>("NoticeText");
+            WindowButtons = this.Get<StackPanel>("WindowButtons");
+        }
+
         /// <summary>
         /// Builds the whole window tree in code and ends with a single name scope, so every named
         /// part registered below is found by name once the scope is set on the window.
@@ -106,7 +125,7 @@ namespace Renmeren.Modpack.Desktop.Views
                 Background = new ImmutableSolidColorBrush(0xFF18242Fu),
                 ClipToBounds = true
             };
-            WindowDecorationProperties.SetElementRole(headerBorder, WindowDecorationsElementRole.DragBar);
+            WindowDecorationProperties.SetElementRole(headerBorder, WindowDecorationsElementRole.TitleBar);
             shellGrid.Children.Add(headerBorder);
 
             Grid headerGrid = new Grid();
@@ -149,7 +168,7 @@ namespace Renmeren.Modpack.Desktop.Views
             Grid.SetColumn(windowButtonsBorder, 1);
             BindResource(windowButtonsBorder, Border.BackgroundProperty, "ChromeBackground");
             BindResource(windowButtonsBorder, Border.BorderBrushProperty, "ChromeBorderBrush");
-            WindowDecorationProperties.SetElementRole(windowButtonsBorder, WindowDecorationsElementRole.WindowButton);
+            WindowDecorationProperties.SetElementRole(windowButtonsBorder, WindowDecorationsElementRole.User);
             headerBar.Children.Add(windowButtonsBorder);
 
             StackPanel windowButtons = new StackPanel

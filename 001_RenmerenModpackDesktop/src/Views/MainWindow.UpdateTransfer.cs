@@ -63,7 +63,7 @@ public partial class MainWindow
             // Checks again after closing, so clients that are still running are reported as a
             // failure instead of passing silently.
             if (_game != null) GameInstallationService.CheckNotRunning(_game, true);
-            Notice();
+            Notice(null);
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception exception) { HandleCloseGameFailure(exception); }
@@ -108,15 +108,15 @@ public partial class MainWindow
     private Control CreatePlanToolTip()
     {
         var rows = new StackPanel { Spacing = 5 };
-        rows.Children.Add(PlanTipRow("Обрані моди", out _tipTotal, out _));
-        _tipDependencyRow = PlanTipRow("+ Допоміжні моди", out _tipDependencies, out _);
+        rows.Children.Add(MetricRow("Обрані моди", out _tipTotal, out _));
+        _tipDependencyRow = MetricRow("+ Допоміжні моди", out _tipDependencies, out _);
         rows.Children.Add(_tipDependencyRow);
-        _tipReusedRow = PlanTipRow("− Перенесення", out _tipReused, out var reused);
+        _tipReusedRow = MetricRow("− Перенесення", out _tipReused, out var reused);
         _tipReusedLabel = reused;
         rows.Children.Add(_tipReusedRow);
         rows.Children.Add(new Border { Height = 1, Background = Brush.Parse("#437497"),
             Margin = new Thickness(0, 2) });
-        rows.Children.Add(PlanTipRow("Потрібно місця", out _tipRequired, out _, true));
+        rows.Children.Add(MetricRow("Потрібно місця", out _tipRequired, out _, true));
         var tip = new ToolTip
         {
             Padding = new Thickness(0),
@@ -212,7 +212,7 @@ public partial class MainWindow
 
     private void UpdatePlanTip(InstallationPlan plan)
     {
-        var dependencies = plan.Mods.Where(mod => mod.Origin == ModOrigin.Dependency).ToArray();
+        var dependencies = plan.Mods.Where(mod => mod.Role == "dependency").ToArray();
         var dependencySize = dependencies.Sum(mod => mod.Package?.Size ?? 0);
         // The first row shows selected mods only, so dependency package sizes are taken out of the
         // total; mods without a package count as zero.

@@ -15,7 +15,8 @@ public partial class MainWindow : Window
 {
     private readonly StartupView _startup = new();
     private readonly SelectionStore _store = new();
-    private readonly CatalogClient _catalogClient = new(new Uri("https://mods.catalog.example/catalog.json"));
+    private readonly CatalogClient _catalogClient = new(new Uri(Environment.GetEnvironmentVariable("RENMEREN_CATALOG_URL") is { Length: > 0 } catalogUrl
+        ? catalogUrl : "https://mods.catalog.example/catalog.json"));
     private readonly MediaService _media;
     private readonly SemaphoreSlim _saveGate = new(1, 1);
     private readonly HashSet<string> _selected = new(StringComparer.Ordinal);

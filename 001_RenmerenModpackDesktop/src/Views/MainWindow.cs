@@ -249,6 +249,33 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>A mod of the saved selection, listed on the folder page's previous-installation card.</summary>
+    private bool IsSessionMod(CatalogMod mod) => _saved?.SelectedModIds.Contains(mod.ModKey, StringComparer.Ordinal) == true;
+
+    /// <summary>
+    /// The folder page's Continue: the chosen client is inspected again and an interrupted install is
+    /// recovered before the mod list opens.
+    /// </summary>
+    private async Task OpenSelectionAsync()
+    {
+        if (_game is null || _catalog is null) return;
+        try
+        {
+            var game = GameInstallationService.Inspect(_game.RootPath) with { LauncherRegistration = _game.LauncherRegistration };
+            await RecoverPatchAsync(game, _lifetime.Token);
+            _game = game;
+            _target = game.PatchPath;
+            Notice(null);
+            ShowModsPage();
+        }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
+        catch (Exception error)
+        {
+            InstallerLog.Error("open-selection", error);
+            Notice(error.Message, error is RunningGameException);
+        }
+    }
+
     private async Task SaveInstalledSelectionAsync(IReadOnlyList<CatalogMod> installed)
     {
         // Saves are serialized so the reload into _saved always reflects the latest write.

@@ -64,7 +64,7 @@ public sealed class TwitchHeaderView : Grid
         content.Children.Add(_titleViewport);
 
         var meta = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
-        meta.Children.Add(new Path
+        meta.Children.Add(new Avalonia.Controls.Shapes.Path
         {
             Width = 18,
             Height = 20,
@@ -91,7 +91,7 @@ public sealed class TwitchHeaderView : Grid
             HorizontalContentAlignment = HorizontalAlignment.Left
         };
         // Marked as a non-client button so clicks reach it inside the window decoration area.
-        WindowDecorationProperties.SetElementRole(info, WindowDecorationsElementRole.NonClientButton);
+        WindowDecorationProperties.SetElementRole(info, WindowDecorationsElementRole.User);
         info.Click += (_, _) => ChannelRequested?.Invoke(_url);
         Children.Add(info);
 
@@ -201,9 +201,35 @@ public sealed class TwitchHeaderView : Grid
         };
         // Same non-client role as the info panel so the badge stays clickable inside the
         // decoration area.
-        WindowDecorationProperties.SetElementRole(liveLink, WindowDecorationsElementRole.NonClientButton);
+        WindowDecorationProperties.SetElementRole(liveLink, WindowDecorationsElementRole.User);
         liveLink.Click += (_, _) => ChannelRequested?.Invoke(_url);
         Children.Add(liveLink);
+    }
+
+    /// <summary>Shows and fills the header while the stream is live and hides it otherwise.</summary>
+    public void ShowStatus(TwitchStreamStatus? status)
+    {
+        _durationTimer.Stop();
+        if (status is not { IsLive: true })
+        {
+            IsVisible = false;
+            _url = "";
+            StopTitleMotion();
+            return;
+        }
+        _url = status.ChannelUrl;
+        _title.Text = status.Title ?? "";
+        _viewers.Text = status.Viewers.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("uk-UA"));
+        // The duration keeps running locally from the stream's start until the next status arrives.
+        _duration.IsVisible = status.StartedAt is not null;
+        if (status.StartedAt is { } started)
+        {
+            _elapsedAtSync = TimeSpan.FromTicks(Math.Max(0, (DateTimeOffset.UtcNow - started).Ticks));
+            _streamClock.Restart();
+            UpdateDuration();
+            if (VisualRoot is not null) _durationTimer.Start();
+        }
+        IsVisible = true;
     }
 
     private void UpdateDuration()
