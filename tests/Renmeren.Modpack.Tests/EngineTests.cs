@@ -71,7 +71,7 @@ public sealed class EngineTests
 
         var packages = await sandbox.InstallAsync(game, "renmeren.crosshair");
 
-        Assert.Equal(["poliroid.modslist_1.6.0.wotmod", "renmeren.crosshair.sounds_1.0.0.wotmod", "renmeren.crosshair_1.0.0.wotmod"],
+        Assert.Equal(["poliroid.modslist_1.6.0.wotmod", "renmeren.crosshair_1.0.0.wotmod", "renmeren.sounds_1.0.0.wotmod"],
             Sandbox.Files(game.PatchPath));
         var inventory = await new UninstallInventory(sandbox.Store).LoadAsync();
         var files = inventory!.Installations.Single().Files;
@@ -234,8 +234,8 @@ public sealed class EngineTests
         Assert.Equal("renmeren.crosshair", job.Scan.Updates.Single().Package.ModKey);
         await update.ApplyAsync(job, new Progress(), default);
 
-        Assert.Equal(["config.json", "poliroid.modslist_1.6.0.wotmod", "renmeren.crosshair.sounds_1.0.0.wotmod",
-            "renmeren.crosshair_1.1.0.wotmod", "soltevex.minimap_2.1.0.wotmod"], Sandbox.Files(game.PatchPath));
+        Assert.Equal(["config.json", "poliroid.modslist_1.6.0.wotmod", "renmeren.crosshair_1.1.0.wotmod",
+            "renmeren.sounds_1.0.0.wotmod", "soltevex.minimap_2.1.0.wotmod"], Sandbox.Files(game.PatchPath));
         Assert.Empty((await InstalledUpdate.ScanAsync(game.PatchPath, catalog.Packages)).Updates);
         Assert.Contains((await new UninstallInventory(sandbox.Store).LoadAsync())!.Installations.Single().Files,
             f => f.RelativePath.EndsWith("renmeren.crosshair_1.1.0.wotmod"));
@@ -247,7 +247,7 @@ public sealed class EngineTests
         await using var sandbox = await Sandbox.StartAsync();
         var game = sandbox.Client();
         var catalog = await new CatalogClient(sandbox.Catalog).FetchAsync();
-        File.WriteAllText(Path.Combine(game.PatchPath, "renmeren.crosshair.sounds-0.9.wotmod"), "old sounds");
+        File.WriteAllText(Path.Combine(game.PatchPath, "renmeren.sounds-0.9.wotmod"), "old sounds");
         File.WriteAllText(Path.Combine(game.PatchPath, "renmeren.crosshairs.wotmod"), "someone else's");
         Directory.CreateDirectory(Path.Combine(game.PatchPath, "nested"));
         File.WriteAllText(Path.Combine(game.PatchPath, "nested", "soltevex.minimap.wotmod"), "misplaced");
@@ -257,7 +257,7 @@ public sealed class EngineTests
 
         Assert.True(scan.HasMods);
         Assert.Equal(1, scan.RecognizedCount);
-        Assert.Equal("renmeren.crosshair.sounds", scan.Updates.Single().Package.ModKey);
+        Assert.Equal("renmeren.sounds", scan.Updates.Single().Package.ModKey);
         Assert.Single(scan.Warnings);
         Assert.Equal(2, misplaced.RecognizedCount);
         Assert.Empty(misplaced.Warnings);

@@ -143,14 +143,14 @@ namespace Renmeren.Modpack.Desktop.Views
             nameScope.Register("TwitchHeaderHost", twitchHeaderHost);
             headerGrid.Children.Add(twitchHeaderHost);
 
-            // The second column is zero pixels wide. The window buttons placed in it are
-            // right-aligned inside that zero-width cell.
+            // The second column takes the window buttons' own width, so they sit right-aligned
+            // at the end of the header.
             Grid headerBar = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions
                 {
                     new ColumnDefinition(1.0, GridUnitType.Star),
-                    new ColumnDefinition(0.0, GridUnitType.Pixel)
+                    new ColumnDefinition(GridLength.Auto)
                 },
                 Margin = new Thickness(22.0, 0.0, 10.0, 0.0)
             };
@@ -220,7 +220,7 @@ namespace Renmeren.Modpack.Desktop.Views
             BindResource(footerBorder, Border.BackgroundProperty, "FooterBackground");
             shellGrid.Children.Add(footerBorder);
 
-            // The footer uses the same zero-width second column as the header bar.
+            // The footer uses the same content-sized second column as the header bar.
             Grid footerHost = new Grid
             {
                 Name = "FooterHost",
@@ -228,7 +228,7 @@ namespace Renmeren.Modpack.Desktop.Views
                 ColumnDefinitions = new ColumnDefinitions
                 {
                     new ColumnDefinition(1.0, GridUnitType.Star),
-                    new ColumnDefinition(0.0, GridUnitType.Pixel)
+                    new ColumnDefinition(GridLength.Auto)
                 },
                 Margin = new Thickness(22.0, 0.0, 22.0, 0.0)
             };
