@@ -10,7 +10,7 @@ work=${RENMEREN_STUB_DIR:-/tmp/renmeren-stub}
 port=${RENMEREN_STUB_PORT:-8443}
 install -m 644 stubs/ModpackServer/localhost.crt /usr/local/share/ca-certificates/renmeren-stub.crt
 update-ca-certificates >/dev/null
-mkdir -p "$work"
+mkdir -p "$work" "${XDG_CONFIG_HOME:-$HOME/.config}"
 [ -d "$work/data" ] || cp -r stubs/data "$work/data"
 [ -d "$work/World_of_Tanks" ] || bash stubs/make-client.sh "$work/World_of_Tanks" >/dev/null
 dotnet build -v q -nologo stubs/ModpackServer >/dev/null
