@@ -123,13 +123,7 @@ public sealed class EngineTests
     public async Task Plan_reuses_the_previous_patch_and_the_migration_moves_it_in()
     {
         await using var sandbox = await Sandbox.StartAsync();
-        var old = sandbox.Client("client", "1.26.1");
-        await sandbox.InstallAsync(old, "renmeren.crosshair");
-        var game = sandbox.Client("client", "1.27.0");
-        var catalog = await new CatalogClient(sandbox.Catalog).FetchAsync();
-        var selection = DependencyResolver.ResolveForInstaller(catalog, ["renmeren.crosshair", "soltevex.minimap"]);
-
-        var plan = await InstallationPlanner.BuildAsync(game, selection, sandbox.Store, true);
+        var (old, game, selection, plan) = await PreviousPatchAsync(sandbox, ["renmeren.crosshair"], ["renmeren.crosshair", "soltevex.minimap"]);
 
         Assert.Equal("1.26.1", plan.PreviousPatchVersion);
         Assert.True(plan.HasPreviousInstallation && plan.HasKnownSizes && plan.HasEnoughSpace);
@@ -156,11 +150,7 @@ public sealed class EngineTests
     public async Task Interrupted_patch_migration_is_rolled_back_when_the_client_is_chosen_again()
     {
         await using var sandbox = await Sandbox.StartAsync();
-        var old = sandbox.Client("client", "1.26.1");
-        await sandbox.InstallAsync(old, "soltevex.minimap");
-        var game = sandbox.Client("client", "1.27.0");
-        var catalog = await new CatalogClient(sandbox.Catalog).FetchAsync();
-        var plan = await InstallationPlanner.BuildAsync(game, DependencyResolver.ResolveForInstaller(catalog, ["soltevex.minimap"]), sandbox.Store, true);
+        var (old, game, _, plan) = await PreviousPatchAsync(sandbox, ["soltevex.minimap"], ["soltevex.minimap"]);
         var migration = await PatchMigration.BeginAsync(plan, sandbox.Store, false, true, default);
         await migration.MoveAsync(new Progress(), default);
 
@@ -349,6 +339,17 @@ public sealed class EngineTests
         Assert.Equal(0, comparer.Compare("1.15", "1.15.0"));
         Assert.Equal(0, comparer.Compare("01.2", "1.2"));
         Assert.True(comparer.Compare(null, "0") < 0);
+    }
+
+    /// <summary>Installs into patch 1.26.1, then the client moves on to 1.27.0 and the selection is planned with reuse.</summary>
+    private static async Task<(GameInstallation Old, GameInstallation Game, IReadOnlyList<CatalogMod> Selection, InstallationPlan Plan)>
+        PreviousPatchAsync(Sandbox sandbox, string[] installed, string[] selected)
+    {
+        var old = sandbox.Client("client", "1.26.1");
+        await sandbox.InstallAsync(old, installed);
+        var game = sandbox.Client("client", "1.27.0");
+        var selection = DependencyResolver.ResolveForInstaller(await new CatalogClient(sandbox.Catalog).FetchAsync(), selected);
+        return (old, game, selection, await InstallationPlanner.BuildAsync(game, selection, sandbox.Store, true));
     }
 
     private sealed class Recorder(List<HttpStatusCode> statuses) : DelegatingHandler(new HttpClientHandler())

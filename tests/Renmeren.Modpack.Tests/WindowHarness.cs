@@ -55,6 +55,15 @@ public sealed class WindowHarness : IAsyncDisposable
         await Until(ready ?? (() => Find<Grid>("PageHost").Children.Count > 0));
     }
 
+    /// <summary>Opens the window, goes on to the mod list and starts the install of the recommended choice.</summary>
+    public async Task StartInstallAsync()
+    {
+        await OpenAsync();
+        Click(Button("Продовжити →"));
+        await Until(() => Has<CheckBox>("SelectAllMods") && Button("Продовжити →").IsEnabled);
+        Click(Button("Продовжити →"));
+    }
+
     public T Find<T>(string name) where T : Control =>
         Window.GetLogicalDescendants().OfType<T>().FirstOrDefault(c => c.Name == name)
         ?? Window.FindControl<T>(name) ?? throw new InvalidOperationException($"{name} not found");

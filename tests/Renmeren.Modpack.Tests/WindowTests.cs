@@ -87,10 +87,7 @@ public sealed class WindowTests
     {
         await using var harness = await CreateAsync();
         var game = harness.Register("client");
-        await harness.OpenAsync();
-        Click(harness.Button("Продовжити →"));
-        await Until(() => harness.Has<CheckBox>("SelectAllMods") && harness.Button("Продовжити →").IsEnabled);
-        Click(harness.Button("Продовжити →"));
+        await harness.StartInstallAsync();
         await Until(() => harness.Has<Button>("CloseCompletedInstaller"));
 
         Assert.Equal(["poliroid.modslist_1.6.0.wotmod", "renmeren.crosshair_1.0.0.wotmod", "renmeren.sounds_1.0.0.wotmod"],
@@ -106,10 +103,7 @@ public sealed class WindowTests
     {
         await using var harness = await CreateAsync();
         var game = harness.Register("client");
-        await harness.OpenAsync();
-        Click(harness.Button("Продовжити →"));
-        await Until(() => harness.Has<CheckBox>("SelectAllMods") && harness.Button("Продовжити →").IsEnabled);
-        Click(harness.Button("Продовжити →"));
+        await harness.StartInstallAsync();
         await Until(() => harness.Window.GetLogicalDescendantsButtons().Any(b => b.Content as string == "Скасувати"));
         Click(harness.Button("Скасувати"));
         await Until(() => harness.Has<Button>("RetryTransfer"));
