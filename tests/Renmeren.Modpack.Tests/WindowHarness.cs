@@ -43,6 +43,9 @@ public sealed class WindowHarness : IAsyncDisposable
         var file = Path.Combine(Apps, Path.GetFileName(Sandbox.Root) + "-" + name);
         Directory.CreateDirectory(Apps);
         File.WriteAllText(file, game.RootPath);
+        // The first client is the saved target, so clients registered on this machine by others
+        // are listed but not chosen.
+        if (_registrations.Count == 0) Task.Run(() => Sandbox.Store.SaveAsync([], game.RootPath)).GetAwaiter().GetResult();
         _registrations.Add(file);
         return game;
     }
