@@ -132,6 +132,10 @@ public sealed class EngineTests
         Assert.Equal(2800, plan.GameRequiredBytes);
         Assert.Equal(2 * 2800, plan.RequiredFreeBytes);
         plan.CheckSpace();
+        var full = plan with { Volumes = [new InstallationVolume(DiskSpace.VolumeRoot(game.PatchPath), long.MaxValue / 2, 0)] };
+        Assert.False(full.HasEnoughSpace);
+        Assert.Equal(long.MaxValue / 2, full.MissingBytes);
+        Assert.Equal(StoragePurpose.Game, Assert.Throws<DiskSpaceException>(full.CheckSpace).Purpose);
         Assert.Empty((await InstallationPlanner.BuildAsync(game, selection, sandbox.Store, false)).ReusedFiles);
 
         var migration = await PatchMigration.BeginAsync(plan, sandbox.Store, false, true, default);
