@@ -71,7 +71,6 @@ public sealed record CatalogLinks
 /// <summary>Читає каталог і стан обслуговування; maintenance.json лежить поруч із каталогом.</summary>
 public sealed class CatalogClient(Uri catalog)
 {
-    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     public Uri Catalog { get; } = catalog;
@@ -81,7 +80,7 @@ public sealed class CatalogClient(Uri catalog)
         using var response = await _http.GetAsync(Catalog, ct).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.ServiceUnavailable) throw new MaintenanceException(Unavailable(response));
         response.EnsureSuccessStatusCode();
-        var document = await response.Content.ReadFromJsonAsync<CatalogDocument>(Json, ct).ConfigureAwait(false)
+        var document = await response.Content.ReadFromJsonAsync<CatalogDocument>(JsonSerializerOptions.Web, ct).ConfigureAwait(false)
             ?? throw new InvalidDataException("Каталог порожній.");
         // A mod that carries no package of its own takes the catalog's package with its key.
         var packages = document.Packages.GroupBy(p => p.ModKey, StringComparer.Ordinal)
@@ -98,7 +97,7 @@ public sealed class CatalogClient(Uri catalog)
         using var response = await _http.GetAsync(new Uri(Catalog, "maintenance.json"), ct).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.ServiceUnavailable) return Unavailable(response);
         response.EnsureSuccessStatusCode();
-        return await response.Content.ReadFromJsonAsync<MaintenanceStatus>(Json, ct).ConfigureAwait(false)
+        return await response.Content.ReadFromJsonAsync<MaintenanceStatus>(JsonSerializerOptions.Web, ct).ConfigureAwait(false)
             ?? throw new InvalidDataException("Стан обслуговування порожній.");
     }
 

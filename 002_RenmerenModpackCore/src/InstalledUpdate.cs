@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Renmeren.Modpack.Core;
 
 /// <summary>Порівнює встановлені пакети папки патча з каталогом.</summary>
@@ -39,9 +37,7 @@ public static class InstalledUpdate
             string? sha = null;
             try
             {
-                await using var stream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read,
-                    81920, FileOptions.Asynchronous | FileOptions.SequentialScan);
-                sha = Convert.ToHexString(await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false));
+                sha = await OnDemandUpdate.HashAsync(file.FullName, ct).ConfigureAwait(false);
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {

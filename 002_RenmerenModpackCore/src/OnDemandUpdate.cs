@@ -109,7 +109,7 @@ public sealed class OnDemandUpdate
             throw new IOException("Папка поточного патча змінилася. Запустіть оновлення повторно.");
     }
     private static bool SamePath(string a, string b) => string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
-    private static async Task<string> HashAsync(string path, CancellationToken ct)
+    internal static async Task<string> HashAsync(string path, CancellationToken ct)
     {
         // Refuses paths reached through links so the hash describes the file actually inside the
         // game folder.

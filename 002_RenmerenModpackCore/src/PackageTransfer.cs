@@ -1,4 +1,4 @@
-using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace Renmeren.Modpack.Core;
 
@@ -36,7 +36,7 @@ public sealed class PackageTransfer(SelectionStore store) : IDisposable
                         await Task.Delay(TimeSpan.FromSeconds(attempt), ct).ConfigureAwait(false);
                     }
                 }
-                await File.WriteAllTextAsync(sidecar, System.Text.Json.JsonSerializer.Serialize(package, CatalogClient.Json), ct).ConfigureAwait(false);
+                await File.WriteAllTextAsync(sidecar, JsonSerializer.Serialize(package, JsonSerializerOptions.Web), ct).ConfigureAwait(false);
             }
             var size = new FileInfo(cache).Length;
             progress.Report(new TransferProgress(mod.ModKey, "download", size, size, "downloaded"));
@@ -81,7 +81,11 @@ public sealed class PackageTransfer(SelectionStore store) : IDisposable
         }
     }
 
-    public void ValidateDestination(IReadOnlyList<CatalogMod> plan, string target, bool allowExistingPackages)
+    public void ValidateDestination(IReadOnlyList<CatalogMod> plan, string target, bool allowExistingPackages) =>
+        CheckDestination(plan, target, allowExistingPackages);
+
+    /// <summary>Checks the plan's destinations and returns the safe full path of the target.</summary>
+    private static string CheckDestination(IReadOnlyList<CatalogMod> plan, string target, bool allowExistingPackages)
     {
         var root = RequireTarget(target);
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -94,13 +98,13 @@ public sealed class PackageTransfer(SelectionStore store) : IDisposable
             if (!allowExistingPackages && File.Exists(destination))
                 throw new IOException($"У папці патча вже є файл {package.Filename}.");
         }
+        return root;
     }
 
     public void ValidateReinstallDestination(IReadOnlyList<CatalogMod> plan, string target,
         IReadOnlyList<InstalledUpdateItem> replacements)
     {
-        ValidateDestination(plan, target, true);
-        var root = RequireTarget(target);
+        var root = CheckDestination(plan, target, true);
         foreach (var path in replacements.SelectMany(item => item.InstalledPaths))
             RequireReplaceable(root, path);
     }

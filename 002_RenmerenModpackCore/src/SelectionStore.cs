@@ -31,7 +31,7 @@ public sealed class SelectionStore
         try
         {
             await using var stream = File.OpenRead(SelectionPath);
-            return await JsonSerializer.DeserializeAsync<SavedSelection>(stream, CatalogClient.Json, ct).ConfigureAwait(false);
+            return await JsonSerializer.DeserializeAsync<SavedSelection>(stream, JsonSerializerOptions.Web, ct).ConfigureAwait(false);
         }
         catch (JsonException error)
         {
@@ -52,7 +52,7 @@ public sealed class SelectionStore
             await using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
                 await JsonSerializer.SerializeAsync(stream, new SavedSelection(selected, lastTargetPath, updatedAt),
-                    CatalogClient.Json, ct).ConfigureAwait(false);
+                    JsonSerializerOptions.Web, ct).ConfigureAwait(false);
             File.Move(temporary, SelectionPath, true);
         }
         finally

@@ -14,11 +14,9 @@ internal sealed record InstallerRelease(string Version, string Url, string Sha25
 /// <summary>Читає маніфест, завантажує та перевіряє нову збірку інсталятора.</summary>
 internal sealed class InstallerReleaseClient(HttpClient http)
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-
     internal async Task<InstallerRelease> FetchAsync(Uri manifest, CancellationToken ct)
     {
-        var release = await http.GetFromJsonAsync<InstallerRelease>(manifest, Json, ct)
+        var release = await http.GetFromJsonAsync<InstallerRelease>(manifest, JsonSerializerOptions.Web, ct)
             ?? throw new InvalidDataException("Маніфест оновлення порожній.");
         if (!Uri.TryCreate(release.Url, UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeHttps
             || release.Sha256 is not { Length: 64 } || release.Size <= 0)

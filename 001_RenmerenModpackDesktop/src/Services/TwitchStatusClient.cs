@@ -10,13 +10,12 @@ public sealed record TwitchStreamStatus(bool IsLive, string? Title, int Viewers,
 /// <summary>Читає стан прямого ефіру; RENMEREN_TWITCH_STATUS_URL замінює адресу.</summary>
 internal sealed class TwitchStatusClient : IDisposable
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private readonly Uri _address = new(Environment.GetEnvironmentVariable("RENMEREN_TWITCH_STATUS_URL") is { Length: > 0 } url
         ? url : "https://mods.catalog.example/twitch-status.json");
 
     public async Task<TwitchStreamStatus> FetchAsync(CancellationToken ct) =>
-        await _http.GetFromJsonAsync<TwitchStreamStatus>(_address, Json, ct)
+        await _http.GetFromJsonAsync<TwitchStreamStatus>(_address, JsonSerializerOptions.Web, ct)
         ?? throw new InvalidDataException("Стан прямого ефіру порожній.");
 
     public void Dispose() => _http.Dispose();
