@@ -101,7 +101,7 @@ public sealed class CatalogClient(Uri catalog)
             ?? throw new InvalidDataException("Стан обслуговування порожній.");
     }
 
-    private static MaintenanceStatus Unavailable(HttpResponseMessage response)
+    internal static MaintenanceStatus Unavailable(HttpResponseMessage response)
     {
         var retry = response.Headers.RetryAfter;
         int? seconds = retry?.Delta is { } delta ? (int)delta.TotalSeconds

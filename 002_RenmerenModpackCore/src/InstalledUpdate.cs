@@ -8,10 +8,10 @@ public static class InstalledUpdate
         Directory.Exists(path) && Directory.EnumerateFiles(path, "*.wotmod").Any();
 
     /// <summary>
-    /// A .wotmod belongs to a package when it has the package's file name or starts with its key
-    /// followed by '_', '-' or '.'. A package is an update unless its only installed file is the
-    /// catalog's file with the catalog's SHA-256. Recognised files in subfolders count only with
-    /// allowMisplaced; without it they are warnings.
+    /// A .wotmod belongs to a package when it has the package's file name, starts with its key
+    /// followed by '_' or '-', or is named &lt;key&gt;.wotmod. A package is an update unless its only
+    /// installed file is the catalog's file with the catalog's SHA-256 directly in the patch folder.
+    /// Recognised files in subfolders count only with allowMisplaced; without it they are warnings.
     /// </summary>
     public static async Task<InstalledUpdateScan> ScanAsync(string patchPath, IReadOnlyList<CatalogPackage> packages,
         CancellationToken ct = default, bool allowMisplaced = false)
@@ -49,6 +49,7 @@ public static class InstalledUpdate
         }
         var updates = packages.Where(found.ContainsKey)
             .Where(package => found[package] is not [var only]
+                || !InstallationPlanner.Same(Path.GetDirectoryName(only.Path)!, root)
                 || !string.Equals(Path.GetFileName(only.Path), package.Filename, StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(only.Sha256, package.Sha256, StringComparison.OrdinalIgnoreCase))
             .Select(package => new InstalledUpdateItem(package, [.. found[package].Select(item => item.Path)]))
@@ -61,6 +62,7 @@ public static class InstalledUpdate
         packages.FirstOrDefault(p => string.Equals(p.Filename, name, StringComparison.OrdinalIgnoreCase))
         ?? packages.Where(p => p.ModKey.Length > 0 && name.Length > p.ModKey.Length
                                && name.StartsWith(p.ModKey, StringComparison.OrdinalIgnoreCase)
-                               && name[p.ModKey.Length] is '_' or '-' or '.')
+                               && (name[p.ModKey.Length] is '_' or '-'
+                                   || string.Equals(name, p.ModKey + ".wotmod", StringComparison.OrdinalIgnoreCase)))
             .OrderByDescending(p => p.ModKey.Length).FirstOrDefault();
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 
 namespace Renmeren.Modpack.Core;
@@ -30,7 +31,7 @@ public sealed class PackageTransfer(SelectionStore store) : IDisposable
                         break;
                     }
                     catch (Exception error) when (attempt < Attempts && !ct.IsCancellationRequested
-                        && error is HttpRequestException or IOException or InvalidDataException)
+                        && error is (HttpRequestException or IOException or InvalidDataException) and not MaintenanceException)
                     {
                         progress.Report(new TransferProgress(mod.ModKey, "download", 0, package.Size, $"retry {attempt + 1}/{Attempts}"));
                         await Task.Delay(TimeSpan.FromSeconds(attempt), ct).ConfigureAwait(false);
@@ -51,16 +52,17 @@ public sealed class PackageTransfer(SelectionStore store) : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
         InstallationPlanner.EnsureSafePath(cache);
         var partial = cache + ".part";
+        long bytes = 0;
         try
         {
             using (var response = await _http.GetAsync(package.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
             {
+                if (response.StatusCode == HttpStatusCode.ServiceUnavailable) throw new MaintenanceException(CatalogClient.Unavailable(response));
                 response.EnsureSuccessStatusCode();
                 var total = package.Size ?? response.Content.Headers.ContentLength;
                 await using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
                 await using var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
                 var buffer = new byte[81920];
-                long bytes = 0;
                 for (int read; (read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0;)
                 {
                     bytes += read;
@@ -70,7 +72,7 @@ public sealed class PackageTransfer(SelectionStore store) : IDisposable
                     progress.Report(new TransferProgress(modKey, "download", bytes, total, "downloading"));
                 }
             }
-            progress.Report(new TransferProgress(modKey, "download", 0, package.Size, "verifying"));
+            progress.Report(new TransferProgress(modKey, "download", bytes, package.Size, "verifying"));
             if (!await InstallationPlanner.MatchesAsync(partial, package.Sha256, package.Size, true, ct).ConfigureAwait(false))
                 throw new InvalidDataException("Завантажений пакет не пройшов перевірку розміру та SHA-256.");
             File.Move(partial, cache, true);
@@ -183,13 +185,20 @@ public sealed class PackageTransfer(SelectionStore store) : IDisposable
             if (info.Length != package.Size)
                 throw new InstalledFileVerificationException(key, package.Filename, InstalledFileFailure.SizeMismatch);
             bool matches;
-            try
+            // A file that can't be read yet (held by another program) is read again before it counts as unreadable.
+            for (var attempt = 1; ; attempt++)
             {
-                matches = await InstallationPlanner.MatchesAsync(path, package.Mod.Package?.Sha256, package.Size, true, ct).ConfigureAwait(false);
-            }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
-            {
-                throw new InstalledFileVerificationException(key, package.Filename, InstalledFileFailure.Unreadable);
+                try
+                {
+                    matches = await InstallationPlanner.MatchesAsync(path, package.Mod.Package?.Sha256, package.Size, true, ct).ConfigureAwait(false);
+                    break;
+                }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+                {
+                    if (attempt == Attempts) throw new InstalledFileVerificationException(key, package.Filename, InstalledFileFailure.Unreadable);
+                    progress.Report(new TransferProgress(key, "verify-installed", 0, package.Size, $"check-retry {attempt + 1}/{Attempts}"));
+                    await Task.Delay(TimeSpan.FromSeconds(attempt), ct).ConfigureAwait(false);
+                }
             }
             if (!matches) throw new InstalledFileVerificationException(key, package.Filename, InstalledFileFailure.HashMismatch);
             progress.Report(new TransferProgress(key, "verify-installed", package.Size, package.Size, "checked"));

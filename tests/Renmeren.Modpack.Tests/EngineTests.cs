@@ -98,6 +98,11 @@ public sealed class EngineTests
             transfer.DownloadAsync([catalog.Mods.Single(m => m.ModKey == "soltevex.minimap")], progress, default));
         Assert.Equal(["retry 2/3", "retry 3/3"], progress.Reports.Where(r => r.Status.StartsWith("retry")).Select(r => r.Status));
         Assert.Empty(Directory.EnumerateFiles(sandbox.Store.DownloadsPath));
+        // Maintenance during a download is not retried as a plain HTTP error.
+        File.WriteAllText(Path.Combine(sandbox.Data, "maintenance.on"), "45");
+        var maintenance = await Assert.ThrowsAsync<MaintenanceException>(() =>
+            transfer.DownloadAsync([catalog.Mods.Single(m => m.ModKey == "renmeren.sounds")], progress, default));
+        Assert.Equal(45, maintenance.Status.RetryAfterSeconds);
     }
 
     [Fact]
@@ -243,11 +248,14 @@ public sealed class EngineTests
         var catalog = await new CatalogClient(sandbox.Catalog).FetchAsync();
         File.WriteAllText(Path.Combine(game.PatchPath, "renmeren.sounds-0.9.wotmod"), "old sounds");
         File.WriteAllText(Path.Combine(game.PatchPath, "renmeren.crosshairs.wotmod"), "someone else's");
+        File.WriteAllText(Path.Combine(game.PatchPath, "renmeren.crosshair.sounds_1.0.0.wotmod"), "a dotted longer key");
         Directory.CreateDirectory(Path.Combine(game.PatchPath, "nested"));
-        File.WriteAllText(Path.Combine(game.PatchPath, "nested", "soltevex.minimap.wotmod"), "misplaced");
+        File.Copy(Path.Combine(sandbox.Data, "files", "soltevex.minimap_2.1.0.wotmod"),
+            Path.Combine(game.PatchPath, "nested", "soltevex.minimap_2.1.0.wotmod"));
 
         var scan = await InstalledUpdate.ScanAsync(game.PatchPath, catalog.Packages);
         var misplaced = await InstalledUpdate.ScanAsync(game.PatchPath, catalog.Packages, default, allowMisplaced: true);
+        var crosshairOnly = await InstalledUpdate.ScanAsync(game.PatchPath, [.. catalog.Packages.Where(p => p.ModKey == "renmeren.crosshair")]);
 
         Assert.True(scan.HasMods);
         Assert.Equal(1, scan.RecognizedCount);
@@ -255,6 +263,9 @@ public sealed class EngineTests
         Assert.Single(scan.Warnings);
         Assert.Equal(2, misplaced.RecognizedCount);
         Assert.Empty(misplaced.Warnings);
+        // An exact catalog copy outside the patch folder itself is still to be replaced.
+        Assert.Contains(misplaced.Updates, u => u.Package.ModKey == "soltevex.minimap");
+        Assert.Equal(0, crosshairOnly.RecognizedCount);
         Assert.True(InstalledUpdate.HasPackages(game.PatchPath));
         Assert.False(InstalledUpdate.HasPackages(Path.Combine(game.RootPath, "replays")));
     }
