@@ -78,7 +78,7 @@ public sealed class CatalogClient(Uri catalog)
     public async Task<CatalogDocument> FetchAsync(CancellationToken ct = default)
     {
         using var response = await _http.GetAsync(Catalog, ct).ConfigureAwait(false);
-        if (response.StatusCode == HttpStatusCode.ServiceUnavailable) throw new MaintenanceException(Unavailable(response));
+        EnsureAvailable(response);
         response.EnsureSuccessStatusCode();
         var document = await response.Content.ReadFromJsonAsync<CatalogDocument>(JsonSerializerOptions.Web, ct).ConfigureAwait(false)
             ?? throw new InvalidDataException("Каталог порожній.");
@@ -101,7 +101,13 @@ public sealed class CatalogClient(Uri catalog)
             ?? throw new InvalidDataException("Стан обслуговування порожній.");
     }
 
-    internal static MaintenanceStatus Unavailable(HttpResponseMessage response)
+    /// <summary>A 503 from the modpack's server means maintenance.</summary>
+    internal static void EnsureAvailable(HttpResponseMessage response)
+    {
+        if (response.StatusCode == HttpStatusCode.ServiceUnavailable) throw new MaintenanceException(Unavailable(response));
+    }
+
+    private static MaintenanceStatus Unavailable(HttpResponseMessage response)
     {
         var retry = response.Headers.RetryAfter;
         int? seconds = retry?.Delta is { } delta ? (int)delta.TotalSeconds

@@ -19,7 +19,7 @@ public static class InstalledUpdate
         var root = Path.GetFullPath(patchPath);
         GamePathSafety.EnsureNoReparseAncestors(root);
         var warnings = new List<string>();
-        var found = new Dictionary<CatalogPackage, List<(string Path, string? Sha256)>>();
+        var found = new Dictionary<CatalogPackage, List<(string Path, string? Sha256, bool Direct)>>();
         var hasMods = false;
         var recognized = 0;
         foreach (var file in GamePathSafety.FilesWithoutFollowingLinks(root)
@@ -45,11 +45,11 @@ public static class InstalledUpdate
             }
             recognized++;
             if (!found.TryGetValue(package, out var list)) found[package] = list = [];
-            list.Add((file.FullName, sha));
+            list.Add((file.FullName, sha, direct));
         }
         var updates = packages.Where(found.ContainsKey)
             .Where(package => found[package] is not [var only]
-                || !InstallationPlanner.Same(Path.GetDirectoryName(only.Path)!, root)
+                || !only.Direct
                 || !string.Equals(Path.GetFileName(only.Path), package.Filename, StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(only.Sha256, package.Sha256, StringComparison.OrdinalIgnoreCase))
             .Select(package => new InstalledUpdateItem(package, [.. found[package].Select(item => item.Path)]))
@@ -63,6 +63,6 @@ public static class InstalledUpdate
         ?? packages.Where(p => p.ModKey.Length > 0 && name.Length > p.ModKey.Length
                                && name.StartsWith(p.ModKey, StringComparison.OrdinalIgnoreCase)
                                && (name[p.ModKey.Length] is '_' or '-'
-                                   || string.Equals(name, p.ModKey + ".wotmod", StringComparison.OrdinalIgnoreCase)))
+                                   || name.AsSpan(p.ModKey.Length).Equals(".wotmod", StringComparison.OrdinalIgnoreCase)))
             .OrderByDescending(p => p.ModKey.Length).FirstOrDefault();
 }

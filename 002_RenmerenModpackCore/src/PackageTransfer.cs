@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 
 namespace Renmeren.Modpack.Core;
@@ -57,7 +56,7 @@ public sealed class PackageTransfer(SelectionStore store) : IDisposable
         {
             using (var response = await _http.GetAsync(package.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
             {
-                if (response.StatusCode == HttpStatusCode.ServiceUnavailable) throw new MaintenanceException(CatalogClient.Unavailable(response));
+                CatalogClient.EnsureAvailable(response);
                 response.EnsureSuccessStatusCode();
                 var total = package.Size ?? response.Content.Headers.ContentLength;
                 await using var input = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
