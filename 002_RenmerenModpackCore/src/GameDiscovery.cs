@@ -286,9 +286,9 @@ public static class GameDiscovery
 
         try
         {
-            // Normalizes the path and strips trailing separators so "D:\Game\" and "D:\Game" share
-            // one key.
-            path = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // Normalizes the path and strips a trailing separator so "D:\Game\" and "D:\Game" share
+            // one key; a drive root such as "D:\" keeps its separator.
+            path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
         }
         catch (Exception exception) when (exception is ArgumentException or NotSupportedException)
         {

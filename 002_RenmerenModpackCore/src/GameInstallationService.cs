@@ -96,7 +96,8 @@ public static class GameInstallationService
         if (string.IsNullOrWhiteSpace(root) || !Path.IsPathFullyQualified(root))
             throw new GameInstallationException("Шлях до клієнта гри має бути повним.");
         var full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        if (full.Length == 0) full = Path.GetPathRoot(Path.GetFullPath(root))!;
+        // A root such as "/" or "D:\" lost its separator to the trim and takes it back here.
+        if (full.Length == 0 || full[^1] == Path.VolumeSeparatorChar) full = Path.GetPathRoot(Path.GetFullPath(root))!;
         if (!IsClientRoot(full))
             throw new GameInstallationException("У вибраній папці не знайдено клієнт World of Tanks.");
         GamePathSafety.EnsureNoReparseAncestors(full);

@@ -13,11 +13,12 @@ namespace Renmeren.Modpack.Core;
 public static class PatchDirectoryName
 {
     /// <summary>
-    /// Names like "1.15.12", "1.6.28" or "2.2.0 Common Test 2" match; a suffix other than a
-    /// common-test label makes the whole name fail, so Version returns null.
+    /// Names like "1.15.12", "1.6.28", "1.6.28.x" or "2.2.0 Common Test 2" match, and the version
+    /// of "1.6.28.x" is "1.6.28"; a suffix other than a common-test label makes the whole name
+    /// fail, so Version returns null.
     /// </summary>
     private static readonly Regex Pattern =
-        new(@"^(?<version>[0-9]+(?:\.[0-9]+)+)(?:[ _-]+(?:(?<test>\(?common[ _-]+test\)?))(?:[ _-]+[0-9]+)?)?$",
+        new(@"^(?<version>[0-9]+(?:\.[0-9]+)+)(?:\.x)?(?:[ _-]+(?:(?<test>\(?common[ _-]+test\)?))(?:[ _-]+[0-9]+)?)?$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>

@@ -110,9 +110,12 @@ public sealed partial class PersistentMediaCache : IDisposable
                     or CryptographicException or InvalidDataException)
                 {
                     Report(ex);
-                    // A damaged or mismatching blob is forgotten and then fetched again below.
+                    // A damaged or mismatching blob is forgotten and then fetched again below. Its file
+                    // goes too, even while another URL still references it, so the download is
+                    // written anew instead of being matched to the known bad file by its name.
                     _entries.Remove(asset.Url);
                     _remoteChecked.Remove(asset.Url);
+                    RemoveFile(entry.Sha256 + ".bin");
                     PruneUnreferenced();
                 }
             }

@@ -61,6 +61,8 @@ public sealed class EngineTests
         await using var sandbox = await Sandbox.StartAsync();
         Assert.Throws<GameInstallationException>(() => sandbox.Client("tie", "1.15", "1.15.0"));
         Assert.Equal("1.15.1", sandbox.Client("tie", "1.15.1").PatchVersion);
+        var wildcard = sandbox.Client("wildcard", "1.6.27", "1.6.28.x");
+        Assert.Equal(("1.6.28", "1.6.28.x"), (wildcard.PatchVersion, Path.GetFileName(wildcard.PatchPath)));
     }
 
     [Fact]

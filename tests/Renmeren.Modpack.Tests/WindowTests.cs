@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Renmeren.Modpack.Core;
 using static Renmeren.Modpack.Tests.WindowHarness;
@@ -18,6 +19,7 @@ public sealed class WindowTests
         harness.Register("client");
         await harness.OpenAsync();
         Assert.Contains("Каталог готовий · 2 модів", harness.Texts());
+        Assert.True(harness.Find<StackPanel>("WindowButtons").Bounds.Width > 0);
 
         File.WriteAllText(Path.Combine(harness.Sandbox.Data, "maintenance.on"), "120");
         Click(harness.Button("Оновити каталог"));
@@ -65,10 +67,15 @@ public sealed class WindowTests
     {
         await using var harness = await CreateAsync();
         harness.Register("client");
+        var mods = Path.Combine(harness.Sandbox.Data, "mods.json");
+        File.WriteAllText(mods, File.ReadAllText(mods).Replace("<b>таймером</b> ", "<b>таймером</b><br />"));
         await harness.OpenAsync();
         Click(harness.Button("Продовжити →"));
         await Until(() => harness.Has<CheckBox>("SelectAllMods"));
         Assert.Contains("Обрано: 1", harness.Texts());
+        // The crosshair's description, with a self-closing line break, is formatted rather than replaced by its fallback.
+        Assert.Contains(harness.Window.GetLogicalDescendants().OfType<TextBlock>(),
+            t => t.Inlines?.OfType<Avalonia.Controls.Documents.LineBreak>().Any() == true);
         await Until(() => harness.Texts().Contains("10.5 КБ"));
 
         harness.Find<CheckBox>("SelectAllMods").IsChecked = true;
@@ -88,8 +95,12 @@ public sealed class WindowTests
         await using var harness = await CreateAsync();
         var game = harness.Register("client");
         await harness.StartInstallAsync();
+        // A second press while the checks before the transfer still run starts nothing.
+        Click(harness.Button("Продовжити →"));
         await Until(() => harness.Has<Button>("CloseCompletedInstaller"));
 
+        Assert.Single(File.ReadLines(Path.Combine(harness.Sandbox.Store.Root, "modpack.log")),
+            line => line.Contains("Operation started"));
         Assert.Equal(["poliroid.modslist_1.6.0.wotmod", "renmeren.crosshair_1.0.0.wotmod", "renmeren.sounds_1.0.0.wotmod"],
             Sandbox.Files(game.PatchPath));
         Assert.Equal(3, (await new UninstallInventory(harness.Sandbox.Store).LoadAsync())!.Installations.Single().Files.Count);

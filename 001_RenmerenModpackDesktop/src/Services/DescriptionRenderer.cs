@@ -20,8 +20,9 @@ internal static class DescriptionRenderer
         {
             if (string.IsNullOrWhiteSpace(html)) throw new FormatException();
             // XML parsing rejects unclosed void tags, so br and hr are rewritten as self-closing;
-            // for example "<br>" becomes "<br />" and "<hr class=x>" becomes "<hr class=x />".
-            html = Regex.Replace(html, "<(br|hr)(\\s[^>]*)?>", "<$1$2 />", RegexOptions.IgnoreCase);
+            // for example "<br>" becomes "<br />" and "<hr class=x>" becomes "<hr class=x />". A
+            // slash already there is matched outside the attributes, so "<br />" keeps a single one.
+            html = Regex.Replace(html, "<(br|hr)(\\s[^>]*?)?\\s*/?>", "<$1$2 />", RegexOptions.IgnoreCase);
             // XML knows no named nbsp entity, so it is swapped for the numeric form before
             // parsing.
             html = html.Replace("&nbsp;", "&#160;");

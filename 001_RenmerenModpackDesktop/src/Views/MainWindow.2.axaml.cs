@@ -133,7 +133,8 @@ public partial class MainWindow : Window
                 // Portable fallback is off, so an arbitrary folder is not accepted as a client
                 // unless discovery recognises it.
                 var selected = GameDiscovery.TryResolve(result, allowPortableFallback: false);
-                if (selected is null && _game?.PatchError is null) _games = [_game];
+                // An unrecognised folder keeps the list, with a valid current client in it.
+                if (selected is null && _game is { PatchError: null } && !_games.Contains(_game)) _games = [.. _games, _game];
                 else if (selected is not null)
                 {
                     var list = (selected.PatchError is null ? _games.Concat([selected]) : _games.Concat([selected]))
@@ -146,7 +147,8 @@ public partial class MainWindow : Window
                 // folder.
                 _game = selected ?? _games.FirstOrDefault(g => string.Equals(g.RootPath, result, StringComparison.OrdinalIgnoreCase))
                     ?? _game ?? GameDiscovery.CreateFromRoot(result);
-                _ = SelectGameClientAsync(_game);
+                // As for a choice from the list, the page is rebuilt once resolution has completed.
+                await SelectGameClientAsync(_game);
                 ShowFolderPage();
             }
         });
@@ -299,7 +301,7 @@ public partial class MainWindow : Window
     private async Task UpdateReplaySizeAsync(GameInstallation game, TextBlock label)
     {
         // Linking to the window lifetime means closing the window also stops the scan.
-        var request = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        using var request = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         _replayScan = request;
         try
         {
@@ -317,6 +319,8 @@ public partial class MainWindow : Window
             if (!request.IsCancellationRequested)
                 label.Text = "Не вдалося визначити розмір реплеїв.";
         }
+        // The finished source is disposed, so it is no longer left for a later rebuild to cancel.
+        finally { if (ReferenceEquals(_replayScan, request)) _replayScan = null; }
     }
 
     private void RevealInitialWindowAfterRender()

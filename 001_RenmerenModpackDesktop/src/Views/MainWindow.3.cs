@@ -11,13 +11,14 @@ public partial class MainWindow : Window
 {
     private async Task BeginTransferAsync()
     {
-        // A second start is ignored while a transfer is still running or before the catalog is
-        // loaded.
-        if (_catalog is null || _transferTask is { IsCompleted: false })
+        // A second start is ignored while the checks before a transfer or the transfer itself are
+        // still running, or before the catalog is loaded.
+        if (_catalog is null || _installStarting || _transferTask is { IsCompleted: false })
         {
             return;
         }
 
+        _installStarting = true;
         try
         {
             if (_game is null)
@@ -80,6 +81,7 @@ public partial class MainWindow : Window
                 Notice(error.Message, error is RunningGameException);
             }
         }
+        finally { _installStarting = false; }
     }
 
     private void ShowTransferPage(System.Collections.Generic.IReadOnlyList<CatalogMod> plan)

@@ -263,10 +263,11 @@ public partial class MainWindow : Window
         Grid.SetColumn(label, 1); content.Children.Add(label);
         button.Content = content;
         // On hover the button widens to 278 to reveal the label. On leave it shrinks only if it is
-        // not keyboard-focused, so a focused button keeps its label readable.
+        // not keyboard-focused, so a focused button keeps its label readable; losing focus with
+        // the pointer already gone shrinks it too.
         button.PointerEntered += (_, _) => { button.Width = 278; label.Opacity = 1; };
         button.PointerExited += (_, _) => { if (!button.IsFocused) { button.Width = 44; label.Opacity = 0; } };
-        button.PropertyChanged += (_, e) => { if (e.Property == Control.IsFocusedProperty) label.Opacity = button.IsFocused ? 1 : 0; };
+        button.PropertyChanged += (_, e) => { if (e.Property == Control.IsFocusedProperty) { label.Opacity = button.IsFocused ? 1 : 0; if (!button.IsFocused && !button.IsPointerOver) button.Width = 44; } };
         // The heading is made focusable so focus has somewhere to return after the dialog or the
         // handoff attempt.
         heading.Focusable = true; _uninstallFocusTarget = heading;

@@ -50,7 +50,7 @@ public partial class MainWindow:Window
   if(_game==null)return;
   // Cancelling the previous check makes its late results and errors ignored; the token is linked
   // to the window lifetime so closing also cancels.
-  _updateCheck?.Cancel();var request=CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);_updateCheck=request;
+  _updateCheck?.Cancel();using var request=CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);_updateCheck=request;
   var root=_game.RootPath; status.IsVisible=true; button.IsEnabled=false; SetUpdateCheckStatus(status,"Перевіряємо оновлення…");Notice(null,false);
   try
   {
@@ -71,7 +71,8 @@ public partial class MainWindow:Window
    else {_updateMode=true;ShowModsPage();}
    if(scan.Warnings.Count>0)Notice(string.Join("\n",scan.Warnings));
   }catch(OperationCanceledException) when(request.IsCancellationRequested){return;}catch(Exception ex){InstallerLog.Error("update-check",ex);if(!request.IsCancellationRequested){SetUpdateCheckStatus(status,"Не вдалося перевірити оновлення. Повторіть спробу.");Notice(ex.Message,ex is RunningGameException);}}
-  finally{if(!request.IsCancellationRequested)button.IsEnabled=true;}
+  // The finished source is disposed and cleared if still current, so no later cancel reaches it.
+  finally{if(!request.IsCancellationRequested)button.IsEnabled=true;if(ReferenceEquals(_updateCheck,request))_updateCheck=null;}
  }
  /// <summary>
  /// Mods absent from the catalog's mod list are still updated, shown as active dependencies built

@@ -18,7 +18,7 @@ public partial class MainWindow
         // Cancelling the previous load means an older, slower response can never overwrite the
         // catalog from the newest request.
         _catalogRequest?.Cancel();
-        var request = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        using var request = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         _catalogRequest = request;
         ShellGrid.IsVisible = false;
         StartupHost.IsVisible = true;
@@ -85,5 +85,8 @@ public partial class MainWindow
                 RevealInitialWindowAfterRender();
             }
         }
+        // The finished source is disposed, and cleared while still current so no later cancel
+        // reaches it.
+        finally { if (ReferenceEquals(_catalogRequest, request)) _catalogRequest = null; }
     }
 }

@@ -156,7 +156,13 @@ public partial class MainWindow
         {
             selection = DependencyResolver.ResolveForInstaller(_catalog, _selected);
         }
-        catch { return; }
+        catch (Exception error)
+        {
+            // As for a failed plan, the reason is logged and shown, Continue stays locked and the
+            // request is released.
+            InstallerLog.Error("installation-plan", error); Notice(error.Message);
+            _planRequest = null; request.Dispose(); return;
+        }
         _ = CalculateInstallationPlanAsync(request, _game, selection, _reusePrevious);
     }
 

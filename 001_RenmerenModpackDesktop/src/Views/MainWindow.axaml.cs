@@ -81,7 +81,7 @@ public partial class MainWindow : Window
     private Action? _refreshUninstallAction;
     private Control? _uninstallFocusTarget;
     private bool _reinstallChosen;
-    private bool _updateMode, _updateStarting;
+    private bool _updateMode, _updateStarting, _installStarting;
     private CancellationTokenSource? _updateCheck, _updateStartCheck;
     private InstalledUpdateScan? _updateScan;
     private VerificationRetry? _verificationRetry;
