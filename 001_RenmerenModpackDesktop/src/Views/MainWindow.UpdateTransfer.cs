@@ -156,13 +156,9 @@ public partial class MainWindow
         {
             selection = DependencyResolver.ResolveForInstaller(_catalog, _selected);
         }
-        catch (Exception error)
-        {
-            // As for a failed plan, the reason is logged and shown, Continue stays locked and the
-            // request is released.
-            InstallerLog.Error("installation-plan", error); Notice(error.Message);
-            _planRequest = null; request.Dispose(); return;
-        }
+        // UpdateCount has already logged and shown why the selection cannot be resolved; Continue
+        // stays locked and the unused request is released.
+        catch { _planRequest = null; request.Dispose(); return; }
         _ = CalculateInstallationPlanAsync(request, _game, selection, _reusePrevious);
     }
 
