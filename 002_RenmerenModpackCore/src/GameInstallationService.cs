@@ -95,9 +95,9 @@ public static class GameInstallationService
     {
         if (string.IsNullOrWhiteSpace(root) || !Path.IsPathFullyQualified(root))
             throw new GameInstallationException("Шлях до клієнта гри має бути повним.");
-        var full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        // A root such as "/" or "D:\" lost its separator to the trim and takes it back here.
-        if (full.Length == 0 || full[^1] == Path.VolumeSeparatorChar) full = Path.GetPathRoot(Path.GetFullPath(root))!;
+        // As in GameDiscovery, a trailing separator is dropped but a root such as "/" or "D:\"
+        // keeps its own.
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         if (!IsClientRoot(full))
             throw new GameInstallationException("У вибраній папці не знайдено клієнт World of Tanks.");
         GamePathSafety.EnsureNoReparseAncestors(full);
