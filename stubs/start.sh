@@ -14,11 +14,11 @@ mkdir -p "$work" "${XDG_CONFIG_HOME:-$HOME/.config}"
 [ -d "$work/data" ] || cp -r stubs/data "$work/data"
 [ -d "$work/World_of_Tanks" ] || bash stubs/make-client.sh "$work/World_of_Tanks" >/dev/null
 dotnet build -v q -nologo stubs/ModpackServer >/dev/null
-dotnet build -v q -nologo 001_RenmerenModpackDesktop >/dev/null
+dotnet build -v q -nologo src/Renmeren.Modpack.Desktop >/dev/null
 dotnet stubs/ModpackServer/bin/Debug/net10.0/ModpackServer.dll "$work/data" "$port" &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 until curl -sf -o /dev/null "https://127.0.0.1:$port/maintenance.json" || [ -f "$work/data/maintenance.on" ]; do sleep 0.5; done
 export RENMEREN_CATALOG_URL="https://127.0.0.1:$port/catalog.json"
 export RENMEREN_TWITCH_STATUS_URL="https://127.0.0.1:$port/twitch-status.json"
-dotnet 001_RenmerenModpackDesktop/bin/Debug/net10.0/Renmeren.Modpack.Desktop.dll
+dotnet src/Renmeren.Modpack.Desktop/bin/Debug/net10.0/Renmeren.Modpack.Desktop.dll
