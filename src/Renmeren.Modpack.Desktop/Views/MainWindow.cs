@@ -1,13 +1,11 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 using Renmeren.Modpack.Core;
 using Renmeren.Modpack.Desktop.Services;
 
@@ -15,280 +13,301 @@ namespace Renmeren.Modpack.Desktop.Views;
 
 public partial class MainWindow : Window
 {
-    private void ShowModsPage()
+    private readonly StartupView _startup = new();
+    private readonly SelectionStore _store = new();
+    private readonly CatalogClient _catalogClient = new(new Uri(Environment.GetEnvironmentVariable("RENMEREN_CATALOG_URL") is { Length: > 0 } catalogUrl
+        ? catalogUrl : "https://mods.catalog.example/catalog.json"));
+    private readonly MediaService _media;
+    private readonly SemaphoreSlim _saveGate = new(1, 1);
+    private readonly HashSet<string> _selected = new(StringComparer.Ordinal);
+    private readonly DispatcherTimer _slides = new() { Interval = TimeSpan.FromSeconds(6) };
+    private readonly CancellationTokenSource _lifetime = new();
+    private CancellationTokenSource? _catalogRequest, _cardRequest, _imageRequest;
+    private string _target = "";
+    private CatalogDocument? _catalog;
+    private SavedSelection? _saved;
+    private IReadOnlyList<GameInstallation> _games = [];
+    private GameInstallation? _game;
+    private CancellationTokenSource? _replayScan;
+    private CatalogMod? _current;
+    private int _slide;
+    private bool _autoplay = true, _closing;
+    private bool _transferBusy;
+    private Bitmap? _bitmap;
+    private Image _gallery = null!;
+    private TextBlock _imageStatus = null!, _count = null!;
+    private Grid _detail = null!;
+    private Image _galleryBackdrop = null!;
+    private readonly List<Button> _dots = [];
+    private string? _lastAudioUrl;
+    private Button _continue = null!, _pauseButton = null!;
+    private bool _cleanBeforeInstall = true, _cleanGameLogs = true, _reusePrevious = true,
+        _cleanPreviousPatches, _cleanReplays;
+    private bool _initialRevealComplete;
+    private LogoSplashWindow? _logoSplash;
+    private StartupWindowRegion? _startupWindowRegion;
+    private CheckBox? _selectAll;
+    private readonly Dictionary<string, CheckBox> _modChecks = new(StringComparer.Ordinal);
+    private bool _selectionBatch;
+    private CancellationTokenSource? _clientSelectionRequest;
+    private Button? _closeGameButton;
+    private Control? _closeGameDisplaced;
+    private bool _closingGames;
+    private CancellationTokenSource? _planRequest;
+    private InstallationPlan? _installationPlan;
+    private Border _reusePanel = null!, _spaceWarning = null!;
+    private TextBlock _planTotal = null!, _tipTotal = null!, _tipReused = null!, _tipRequired = null!,
+        _tipDependencies = null!, _tipReusedLabel = null!;
+    private Control _tipReusedRow = null!, _tipDependencyRow = null!;
+    private CheckBox _reuseCheck = null!;
+    private bool _windowOpened, _windowFitPending, _fittingWindow;
+    private readonly List<Button> _captionCloseButtons = [];
+    private CancellationTokenSource? _transferCancellation;
+    private Task? _transferTask;
+    private readonly Dictionary<string, TransferRow> _transferRows = new(StringComparer.Ordinal);
+    private string _transferPhase = "download";
+    private TextBlock _transferTitle = null!, _transferPercent = null!, _transferSummary = null!,
+        _transferMessage = null!;
+    private ProgressBar _transferTotal = null!;
+    private StackPanel _transferActions = null!;
+    private Border _transferResult = null!;
+    private Button _cancelTransfer = null!;
+    private bool _transferFinished;
+    private readonly TwitchStatusClient _twitchClient = new();
+    private readonly TwitchHeaderView _twitchHeader = new();
+    private TwitchStreamStatus _twitchStatus;
+    private Button? _completionLiveButton;
+    private bool _uninstallStarting;
+    private Action? _refreshUninstallAction;
+    private Control? _uninstallFocusTarget;
+    private bool _reinstallChosen;
+    private bool _updateMode, _updateStarting, _installStarting;
+    private CancellationTokenSource? _updateCheck, _updateStartCheck;
+    private InstalledUpdateScan? _updateScan;
+    private VerificationRetry? _verificationRetry;
+    private bool _verificationRetryBlocked;
+
+    public MainWindow()
     {
-        if (_catalog is null) return;
-        Grid root = new() { ColumnDefinitions = new("35*,65*"), ColumnSpacing = 10 };
-        ListBox list = new() { Background = Brushes.Transparent, BorderThickness = new(0), Padding = new(0) };
-        List<ListBoxItem> items = [];
-        // The page is rebuilt from scratch, so references to the previous page's controls are
-        // dropped first.
-        _selectAll = null;
-        _modChecks.Clear();
-        bool first = true;
-        IEnumerable<CatalogMod> visibleMods = _updateMode
-            ? UpdateMods(_updateScan)
-            : _catalog.Mods.Where(m => m.Role == "feature");
-        // Groups follow the order of their first element after sorting, so authors appear by
-        // SortOrder then name. Mods with no developer all fall into one "unknown" group.
-        foreach (var group in visibleMods
-            .OrderBy(m => m.Developer?.SortOrder ?? 0).ThenBy(m => m.Developer?.Name)
-            .ThenBy(m => m.SortOrder).ThenBy(m => m.Name)
-            .ThenBy(m => m.Developer?.Key ?? "unknown").GroupBy(m => m.Developer?.Key ?? "unknown"))
+        InitializeComponent();
+        // The window starts invisible and ignores input so nothing half-built shows before the
+        // first reveal; startup code later makes it visible.
+        Opacity = 0;
+        IsHitTestVisible = false;
+        ShowActivated = false;
+        TwitchHeaderHost.Children.Add(_twitchHeader);
+        _twitchHeader.ChannelRequested += OpenLink;
+        AddChrome(null);
+        AddChrome(_startup.CaptionButtons);
+        StartupHost.Children.Add(_startup);
+        _startup.RetryRequested += async () => await LoadCatalogAsync();
+        _media = new MediaService(_store.Root);
+        _slides.Tick += async (_, _) =>
         {
-            StackPanel container = new() { Spacing = 12, Margin = new(0, first ? 10 : 16, 0, 8) };
-            if (!first)
-                container.Children.Add(Services.InstallerPalette.Use(new Border { Height = 1 },
-                    (Border.BackgroundProperty, "SeparatorBrush")));
-            TextBlock groupName = Text(group.First().Developer?.Name ?? "Автор невідомий", 15, true);
-            groupName.Classes.Add("muted");
-            container.Children.Add(groupName);
-            // Author headers are disabled so they cannot be selected. The detail view reacts only
-            // to items tagged with a CatalogMod.
-            ListBoxItem header = new() { Content = container, IsEnabled = false };
-            header.Classes.Add("author");
-            items.Add(header);
-            first = false;
-            foreach (CatalogMod mod in group)
-            {
-                Grid row = new() { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 12, Margin = new(0, 1) };
-                CheckBox check = new()
-                {
-                    IsChecked = _selected.Contains(mod.ModKey),
-                    VerticalAlignment = VerticalAlignment.Center,
-                    IsEnabled = mod.Availability == "active"
-                };
-                check.IsCheckedChanged += (_, _) =>
-                {
-                    if (check.IsChecked == true) _selected.Add(mod.ModKey);
-                    else _selected.Remove(mod.ModKey);
-                    // Select-all sets this flag while it toggles every enabled box, so each box
-                    // still updates _selected but skips the per-box sync and count refresh. Those
-                    // run once after the loop instead.
-                    if (_selectionBatch) return;
-                    SyncSelectAll();
-                    UpdateCount();
-                };
-                // In update mode the checkbox is neither shown nor registered in _modChecks, so
-                // select-all and selection do not apply to the update list.
-                if (!_updateMode)
-                {
-                    row.Children.Add(check);
-                    _modChecks.Add(mod.ModKey, check);
-                }
-                StackPanel text = new() { Spacing = 4, MinWidth = 0 };
-                Grid modTop = new() { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 14 };
-                TextBlock name = Text(mod.Name, 16, true);
-                name.TextWrapping = TextWrapping.NoWrap;
-                name.TextTrimming = TextTrimming.CharacterEllipsis;
-                modTop.Children.Add(name);
-                // Size is shown only when it is known and not negative.
-                if (mod.Package?.Size is { } sizeValue and >= 0)
-                {
-                    StackPanel sizePanel = new() {
-                        Name = "ModPackageSize", Orientation = Orientation.Horizontal,
-                        Spacing = 5, HorizontalAlignment = HorizontalAlignment.Right,
-                        VerticalAlignment = VerticalAlignment.Center
-                    };
-                    TextBlock sizeText = Text(FormatTransferBytes(sizeValue), 12);
-                    sizeText.Classes.Add("muted");
-                    sizeText.TextWrapping = TextWrapping.NoWrap;
-                    sizeText.TextAlignment = TextAlignment.Right;
-                    sizeText.VerticalAlignment = VerticalAlignment.Center;
-                    sizePanel.Children.Add(sizeText);
-                    sizePanel.Children.Add(UiIcon.Create("storage", 16));
-                    Grid.SetColumn(sizePanel, 1);
-                    modTop.Children.Add(sizePanel);
-                }
-                text.Children.Add(modTop);
-                TextBlock desc = Text(mod.ShortDescription ?? "", 13); desc.Classes.Add("muted");
-                text.Children.Add(desc);
-                if (mod.Availability != "active")
-                {
-                    TextBlock state = Text(mod.Availability == "retired"
-                        ? "Виведений з використання" : "Тимчасово вимкнений", 12);
-                    state.Foreground = Brush.Parse("#D0AD71");
-                    text.Children.Add(state);
-                }
-                Grid.SetColumn(text, 1);
-                row.Children.Add(text);
-                items.Add(new() { Content = row, Tag = mod });
-            }
-        }
-        list.ItemsSource = items;
-        list.SelectionChanged += (_, _) =>
-        {
-            if (list.SelectedItem is ListBoxItem { Tag: CatalogMod m }) ShowDetail(m);
+            // Autoplay advances only while no image status message is visible and the mod has more
+            // than one screenshot; a single image never cycles.
+            if (_autoplay && _imageStatus?.IsVisible == false && _current?.Screenshots.Count > 1)
+                await ShowSlideAsync(_slide + 1);
         };
-        Grid listCard = new();
-        Grid? selectionStatus = null;
-        if (!_updateMode)
+        Opened += async (_, _) =>
         {
-            _selectAll = new() { Name = "SelectAllMods", IsThreeState = true, VerticalAlignment = VerticalAlignment.Center };
-            _selectAll.IsCheckedChanged += (_, _) =>
+            try
             {
-                if (_selectionBatch) return;
-                bool value = _selectAll.IsChecked == true;
-                // The flag is cleared in finally so a throwing handler cannot leave single
-                // checkboxes unable to refresh the count.
-                _selectionBatch = true;
-                try
+                if (OperatingSystem.IsWindows())
+                    _startupWindowRegion = StartupWindowRegion.Suppress(this);
+                _windowOpened = true;
+                FitWindowToScreen(true);
+                // The logo splash is skipped while an incoming self-update is being applied.
+                if (OperatingSystem.IsWindows() && InstallerSelfUpdate.Incoming == null)
                 {
-                    // Disabled (non-active) mods are skipped, so a selection they already had in
-                    // _selected is kept either way.
-                    foreach (CheckBox check in _modChecks.Values.Where(check => check.IsEnabled))
-                        check.IsChecked = value;
+                    _logoSplash = new LogoSplashWindow();
+                    _logoSplash.Show();
+                    InstanceGuard.Current?.Attach(_logoSplash);
                 }
-                finally { _selectionBatch = false; }
-                SyncSelectAll();
-                UpdateCount();
-            };
-            selectionStatus = new() {
-                ColumnDefinitions = new("Auto,Auto,Auto,Auto,Auto,Auto"), ColumnSpacing = 10,
-                VerticalAlignment = VerticalAlignment.Center };
-            selectionStatus.Children.Add(_selectAll);
-            TextBlock selectAllLabel = Text("Обрати всі", 15, true);
-            selectAllLabel.VerticalAlignment = VerticalAlignment.Center;
-            // Tapping the label from unchecked checks all, and from checked or indeterminate
-            // (null) it clears all, because only false maps to true.
-            selectAllLabel.Tapped += (_, _) => _selectAll.IsChecked = _selectAll.IsChecked == false;
-            Grid.SetColumn(selectAllLabel, 1);
-            selectionStatus.Children.Add(selectAllLabel);
-            Border separator = VerticalSeparator();
-            Grid.SetColumn(separator, 2);
-            selectionStatus.Children.Add(separator);
-            SyncSelectAll();
-        }
-        listCard.Children.Add(list);
-        root.Children.Add(Panel(listCard, new Thickness(8, 6)));
-        Grid right = new() { RowDefinitions = new(_updateMode ? "*,Auto" : "*,Auto,Auto,Auto"),
-            RowSpacing = _updateMode ? 12 : 0 };
-        _detail = new() { RowDefinitions = new("*,*"), RowSpacing = 14 };
-        right.Children.Add(Panel(_detail, new Thickness(14)));
-        Grid bottom = new() { ColumnDefinitions = new("*,Auto,Auto"), ColumnSpacing = 12 };
-        _count = Text("", _updateMode ? 18 : 14, _updateMode);
-        _count.VerticalAlignment = VerticalAlignment.Center;
-        if (selectionStatus is not null)
+                // When a newer installer takes over, this window closes at once and skips catalog
+                // loading and the rest of startup.
+                if (await InstallerSelfUpdate.TryStartAsync(_lifetime.Token))
+                {
+                    Close();
+                    return;
+                }
+                if (OperatingSystem.IsWindows())
+                    await NativeHelperFiles.RefreshExistingAsync(_store, _lifetime.Token);
+                // Started without awaiting so the live status never delays startup; it ends
+                // through the lifetime token.
+                RefreshTwitchAsync(_lifetime.Token);
+                await InitializeAsync();
+            }
+            catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+            {
+            }
+            catch (StartupUpdateException ex)
+            {
+                // A failed startup update reuses the splash if it exists, shows the failure there,
+                // and ties the main window's lifetime to it, so closing the splash closes the app.
+                _logoSplash ??= new LogoSplashWindow();
+                _logoSplash.ShowFailure(ex.Space);
+                if (!_logoSplash.IsVisible)
+                    _logoSplash.Show();
+                InstanceGuard.Current?.Attach(_logoSplash);
+                _logoSplash.Closed += (_, _) => Close();
+            }
+            catch (Exception ex)
+            {
+                InstallerLog.Error("window-startup", ex);
+                // After the window has begun closing, no error screen is shown, since there is
+                // nothing left to reveal.
+                if (!_closing)
+                {
+                    _startup.ShowError();
+                    RevealInitialWindowAfterRender();
+                }
+            }
+        };
+        ScalingChanged += QueueWindowFit;
+        // PositionChanged has no handler of the fitting type, so it is adapted with empty event
+        // args.
+        PositionChanged += (_, _) => QueueWindowFit(this, EventArgs.Empty);
+        Screens.Changed += QueueWindowFit;
+        Closing += (_, args) =>
         {
-            _count.Classes.Add("muted");
-            Grid.SetColumn(_count, 3);
-            selectionStatus.Children.Add(_count);
-            bottom.Children.Add(selectionStatus);
-        }
-        else bottom.Children.Add(_count);
-        // The close-game action is placed next to the selection status, or next to the count alone
-        // in update mode.
-        AddCloseGameAction(bottom, selectionStatus ?? (Control)_count);
-        // Update mode expects _updateScan to be set. The label switches to the plural wording when
-        // more than one update exists.
-        _continue = Button(_updateMode
-            ? (_updateScan!.Updates.Count > 1 ? "Оновити всі →" : "Оновити →") : "Продовжити →",
-            async () => { if (_updateMode) await BeginUpdateTransferAsync(); else await BeginTransferAsync(); },
-            _updateMode ? "update" : "primary");
-        if (_updateMode) { _continue.MinHeight = 48; _continue.MinWidth = 170; }
-        Button back = Button("← Назад", () =>
+            // Closing is refused while a transfer runs, so a download or install is not cut off
+            // halfway; the caption close buttons are disabled for the same span.
+            if (_transferBusy)
+            {
+                args.Cancel = true;
+                return;
+            }
+            _closing = true;
+        };
+        // Every pending request is cancelled before media and the bitmap are disposed, so late
+        // callbacks see cancellation rather than released resources.
+        Closed += (_, _) =>
         {
-            Notice(null);
-            if (_updateMode) ResetUpdateChoice();
-            ShowFolderPage();
-        });
-        back.Name = "BackFromModSelection";
-        back.MinWidth = 94;
-        back.MinHeight = 48;
-        Grid.SetColumn(back, 1);
-        bottom.Children.Add(back);
-        Grid.SetColumn(_continue, 2);
-        bottom.Children.Add(_continue);
-        if (!_updateMode) InstallPlanControls(right, bottom, selectionStatus);
-        Border footer = Panel(bottom, new Thickness(18, 12));
-        if (!_updateMode) footer.Margin = new(0, 12, 0, 0);
-        // The footer goes in the last row, which is row 1 of two in update mode and row 3 of four
-        // otherwise.
-        Grid.SetRow(footer, _updateMode ? 1 : 3);
-        right.Children.Add(footer);
-        Grid.SetColumn(right, 1);
-        root.Children.Add(right);
-        PageHost.Children.Clear();
-        PageHost.Children.Add(root);
-        UpdateCount();
-        if (!_updateMode) RequestInstallationPlan();
-        // Selecting the first mod item fills the detail panel at once. Author headers are skipped
-        // because they carry no CatalogMod tag.
-        var first2 = items.FirstOrDefault(i => i.Tag is CatalogMod);
-        if (first2 is not null) list.SelectedItem = first2;
+            _windowOpened = false;
+            Screens.Changed -= QueueWindowFit;
+            try
+            {
+                // A failure to restore the window region is only logged, so the rest of the
+                // cleanup still runs.
+                _startupWindowRegion?.Dispose();
+            }
+            catch (Exception ex)
+            {
+                InstallerLog.Error("startup-region-close", ex);
+            }
+            _startupWindowRegion = null;
+            _lifetime.Cancel();
+            _catalogRequest?.Cancel();
+            _cardRequest?.Cancel();
+            _imageRequest?.Cancel();
+            _planRequest?.Cancel();
+            _transferCancellation?.Cancel();
+            _updateCheck?.Cancel();
+            _twitchClient.Dispose();
+            _logoSplash?.Close();
+            _logoSplash = null;
+            _startup.Stop();
+            _slides.Stop();
+            _media.Dispose();
+            _bitmap?.Dispose();
+        };
+        _startup.ShowLoading();
     }
 
-    private void UpdateCount()
+    private static TextBlock Text(string value, double size = 14, bool bold = false) => new()
     {
-        if (_catalog is null || _count is null) return;
-        if (_updateMode)
-        {
-            int count = _updateScan?.Updates.Count ?? 0;
-            // Picks the noun form by the last digits: 1 and 21 give "мода", while 11, 5 and 2 give
-            // "модів".
-            _count.Text = $"Є оновлення для: {count} {(count % 10 == 1 && count % 100 != 11 ? "мода" : "модів")}";
-            if (_continue is not null) _continue.IsEnabled = _updateScan?.Updates.Count > 0;
-            return;
-        }
-        _count.Text = "Обрано: " + _selected.Count;
-        try
-        {
-            // Throws when the selection cannot be resolved. The catch then keeps Continue disabled
-            // and shows the message.
-            DependencyResolver.ResolveForInstaller(_catalog, _selected);
-            // Continue stays disabled after every change until the installation plan is requested
-            // again.
-            if (_continue is not null) _continue.IsEnabled = false;
-            RequestInstallationPlan();
-        }
-        catch (Exception error)
-        {
-            InstallerLog.Error("ui", error);
-            if (_continue is not null) _continue.IsEnabled = false;
-            Notice(error.Message, error is RunningGameException);
-        }
+        Text = value,
+        FontSize = size,
+        FontWeight = bold ? FontWeight.SemiBold : FontWeight.Normal,
+        TextWrapping = TextWrapping.Wrap
+    };
+
+    private static Button Button(string title, Action action, string? style = null)
+    {
+        var button = new Button { Content = title };
+        if (style != null)
+            button.Classes.Add(style);
+        button.Click += (_, _) => action();
+        return button;
     }
 
-    /// <summary>A mod of the saved selection, listed on the folder page's previous-installation card.</summary>
-    private bool IsSessionMod(CatalogMod mod) => _saved?.SelectedModIds.Contains(mod.ModKey, StringComparer.Ordinal) == true;
+    private static Border Panel(Control content, Thickness? padding = null)
+    {
+        var border = new Border
+        {
+            Child = content,
+            Padding = padding ?? new Thickness(18)
+        };
+        border.Classes.Add("panel");
+        return border;
+    }
+
+    private static Border FolderContentPanel(Control content) => Panel(content, new Thickness(24));
 
     /// <summary>
-    /// The folder page's Continue: the chosen client is inspected again and an interrupted install is
-    /// recovered before the mod list opens.
+    /// The busy flag and the enabled state of the close buttons are always set together, so the
+    /// Closing guard and the buttons agree.
     /// </summary>
-    private async Task OpenSelectionAsync()
+    private void SetTransferBusy(bool busy)
     {
-        if (_game is null || _catalog is null) return;
-        try
-        {
-            var game = GameInstallationService.Inspect(_game.RootPath) with { LauncherRegistration = _game.LauncherRegistration };
-            await RecoverPatchAsync(game, _lifetime.Token);
-            _game = game;
-            _target = game.PatchPath;
-            Notice(null);
-            ShowModsPage();
-        }
-        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
-        catch (Exception error)
-        {
-            InstallerLog.Error("open-selection", error);
-            Notice(error.Message, error is RunningGameException);
-        }
+        _transferBusy = busy;
+        foreach (var button in _captionCloseButtons)
+            button.IsEnabled = !busy;
     }
 
-    private async Task SaveInstalledSelectionAsync(IReadOnlyList<CatalogMod> installed)
+    private void Notice(string? message, bool runningGame = false)
     {
-        // Saves are serialized so the reload into _saved always reflects the latest write.
-        await _saveGate.WaitAsync();
+        // A null or empty message hides the notice bar, and the close-game action follows the same
+        // call.
+        NoticeHost.IsVisible = !string.IsNullOrEmpty(message);
+        NoticeText.Text = message ?? "";
+        SetCloseGameActionVisible(runningGame);
+    }
+
+    private async Task InitializeAsync()
+    {
         try
         {
-            // Only feature mods are stored, sorted by key so the saved list has a stable order.
-            string[] selected = installed.Where(m => m.Role == "feature").Select(m => m.ModKey)
-                .OrderBy(x => x).ToArray();
-            // Falls back to the last saved target path when no game is detected.
-            await _store.SaveAsync(selected, _game?.RootPath ?? _saved?.LastTargetPath, updatedAt: DateTimeOffset.UtcNow);
-            _saved = await _store.LoadAsync();
+            // A missing or unreadable saved selection leaves the target empty, so discovery runs
+            // with no preferred path.
+            _saved = await _store.LoadAsync(_lifetime.Token);
+            _target = _saved?.LastTargetPath ?? "";
         }
-        finally { _saveGate.Release(); }
+        catch (Exception ex)
+        {
+            InstallerLog.Error("ui", ex);
+            Notice("Не вдалося прочитати збережений вибір: " + ex.Message);
+        }
+        try
+        {
+            // The discovery log from an earlier run is removed; a missing or locked file is
+            // ignored.
+            File.Delete(Path.Combine(_store.Root, "game-discovery.log"));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+        }
+        try
+        {
+            // Cancellation here means the window is closing, so the catalog is not loaded; other
+            // discovery failures fall back to an empty game list and loading goes on.
+            _games = await GameDiscovery.FindAsync(_target, _lifetime.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+        catch (Exception ex)
+        {
+            InstallerLog.Error("game-registration", ex);
+            _games = [];
+        }
+        _game = GameDiscovery.SelectInitial(_games, _target);
+        // A discovered game overrides the saved target with its patch path, so the installer aims
+        // at a real installation.
+        if (_game != null)
+            _target = _game.PatchPath;
+        await LoadCatalogAsync();
     }
 }
