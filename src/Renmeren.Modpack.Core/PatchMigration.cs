@@ -284,10 +284,10 @@ public sealed class PatchMigration
             throw new InvalidDataException("Некоректний журнал перенесення.");
         }
 
-        GameInstallation root = GameInstallationService.Inspect(_journal.Root, true);
+        GameInstallation game = GameInstallationService.Inspect(_journal.Root, true);
         // If the current patch folder has changed since the journal was written, all saved
         // destinations are stale.
-        if (!InstallationPlanner.Same(root.PatchPath, _journal.Target))
+        if (!InstallationPlanner.Same(game.PatchPath, _journal.Target))
         {
             throw new IOException("Папка поточного патча змінилася. Перенесення зупинено.");
         }
@@ -299,10 +299,10 @@ public sealed class PatchMigration
             // Each move must come from an older patch, go directly into the current patch under a
             // plain file name, and stay on the same volume, so File.Move is a rename rather than a
             // copy.
-            if (!InstallationPlanner.TryOlderPath(root, move.Source, out _)
+            if (!InstallationPlanner.TryOlderPath(game, move.Source, out _)
                 || !InstallationPlanner.IsSha(move.Sha256) || move.Size <= 0
                 || !InstallationPlanner.SafeName(Path.GetFileName(move.Destination))
-                || !InstallationPlanner.Same(Path.GetDirectoryName(move.Destination), root.PatchPath)
+                || !InstallationPlanner.Same(Path.GetDirectoryName(move.Destination), game.PatchPath)
                 || !destinations.Add(move.Destination)
                 || !InstallationPlanner.Same(
                     InstallationPlanner.VolumeRoot(move.Source),
@@ -317,7 +317,7 @@ public sealed class PatchMigration
 
         foreach (PreviousOwnedFile file in _journal.Owned)
         {
-            if (!InstallationPlanner.TryOlderPath(root, file.Path, out _)
+            if (!InstallationPlanner.TryOlderPath(game, file.Path, out _)
                 || !InstallationPlanner.IsSha(file.Sha256))
             {
                 throw new InvalidDataException("Небезпечний шлях очищення.");

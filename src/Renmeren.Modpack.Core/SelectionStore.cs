@@ -40,7 +40,7 @@ public sealed class SelectionStore
     }
 
     public async Task SaveAsync(IReadOnlyList<string> selected, string? lastTargetPath,
-        DateTimeOffset? updatedAt = null, CancellationToken ct = default)
+        DateTimeOffset? installedAt = null, CancellationToken ct = default)
     {
         InstallationPlanner.EnsureSafePath(SelectionPath);
         Directory.CreateDirectory(Root);
@@ -51,7 +51,7 @@ public sealed class SelectionStore
         {
             await using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
-                await JsonSerializer.SerializeAsync(stream, new SavedSelection(selected, lastTargetPath, updatedAt),
+                await JsonSerializer.SerializeAsync(stream, new SavedSelection(selected, lastTargetPath, installedAt),
                     JsonSerializerOptions.Web, ct).ConfigureAwait(false);
             File.Move(temporary, SelectionPath, true);
         }

@@ -38,18 +38,18 @@ internal static class InstallerLog
     /// </summary>
     private static readonly Lazy<string> MutexName = new(() =>
     {
-        var path = string.Empty;
+        var name = string.Empty;
         if (OperatingSystem.IsWindows())
         {
             using var identity = WindowsIdentity.GetCurrent();
-            path = @"Local\Renmeren.Modpack.Log." +
+            name = @"Local\Renmeren.Modpack.Log." +
                 (identity.User?.Value ?? throw new IOException("Current user identity unavailable."));
         }
         else
         {
-            path = "Renmeren.Modpack.Log." + Environment.UserName;
+            name = "Renmeren.Modpack.Log." + Environment.UserName;
         }
-        return path;
+        return name;
     });
     private static int _initialized;
 

@@ -50,13 +50,13 @@ internal static class InstallerSelfUpdate
                 throw new InvalidOperationException("Instance guard unavailable.");
             // The handoff must be prepared before launch so the new process can signal Ready
             // through the guard.
-            var token64 = guard.PrepareHandoff();
+            var handoffToken = guard.PrepareHandoff();
             var start = new ProcessStartInfo(staged)
             {
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetDirectoryName(staged)!,
             };
-            foreach (var argument in InstallerUpdateHandoff.BuildArguments(token64))
+            foreach (var argument in InstallerUpdateHandoff.BuildArguments(handoffToken))
                 start.ArgumentList.Add(argument);
             // The receiving image is authenticated again immediately before
             // launch; this reduces the handoff to a verified startup.

@@ -121,7 +121,7 @@ internal sealed class MediaService : IDisposable
             InstallerLog.Error("image-fetch", error);
         }
     }
-    private void AddImageToCache(string url, byte[] data)
+    private void AddImageToCache(string key, byte[] data)
     {
         // An image larger than the whole budget is returned but never cached, so it cannot empty
         // the cache for nothing.
@@ -140,7 +140,7 @@ internal sealed class MediaService : IDisposable
             _cachedImageBytes -= _imageCache[evict].Length;
             _imageCache.Remove(evict);
         }
-        _imageCache[url] = data;
+        _imageCache[key] = data;
         _cachedImageBytes += data.Length;
     }
     public async Task PlayAsync(MediaAsset asset, CancellationToken token)

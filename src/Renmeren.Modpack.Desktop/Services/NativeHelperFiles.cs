@@ -6,10 +6,10 @@ internal static class NativeHelperFiles
 {
     internal static Task RefreshExistingAsync(SelectionStore store, CancellationToken token) => Task.Run(async () =>
     {
-        foreach (var helper in new[] { (Nested: "updater.exe", Resource: "Renmeren.Modpack.Updater"), (Nested: "uninstall.exe", Resource: "Renmeren.Modpack.Uninstaller") })
+        foreach (var helper in new[] { (FileName: "updater.exe", Resource: "Renmeren.Modpack.Updater"), (FileName: "uninstall.exe", Resource: "Renmeren.Modpack.Uninstaller") })
         {
             token.ThrowIfCancellationRequested();
-            try { await PrepareAsync(store.Root, helper.Nested, helper.Resource, token, existingOnly: true).ConfigureAwait(false); }
+            try { await PrepareAsync(store.Root, helper.FileName, helper.Resource, token, existingOnly: true).ConfigureAwait(false); }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
             catch (Exception error) { InstallerLog.Error("helper-refresh", error); }
         }
@@ -100,11 +100,11 @@ internal static class NativeHelperFiles
     {
         long bytes = 0;
         foreach (var helper in new[] {
-            (Nested: "updater.exe", Resource: "Renmeren.Modpack.Updater"),
-            (Nested: "uninstall.exe", Resource: "Renmeren.Modpack.Uninstaller") })
+            (FileName: "updater.exe", Resource: "Renmeren.Modpack.Updater"),
+            (FileName: "uninstall.exe", Resource: "Renmeren.Modpack.Uninstaller") })
         {
             token.ThrowIfCancellationRequested();
-            var inspected = await InspectAsync(Path.Combine(store.Root, helper.Nested), helper.Resource, token)
+            var inspected = await InspectAsync(Path.Combine(store.Root, helper.FileName), helper.Resource, token)
                 .ConfigureAwait(false);
             // This counts payload bytes only, without the 1 MiB headroom that PrepareAsync
             // requires.

@@ -52,9 +52,9 @@ internal static class NativeHelperVersion
             if (root < 0) return null;
             // The first name and the first language are taken, which leads to the data entry that
             // holds the resource's address and size.
-            int type = Entry(Entry(root, null, directory: true, ref tree), null, directory: false, ref tree);
-            int dataOffset = checked((int)U32(type, ref tree));
-            int dataSize = checked((int)U32(type + 4, ref tree));
+            int dataEntry = Entry(Entry(root, null, directory: true, ref tree), null, directory: false, ref tree);
+            int dataOffset = checked((int)U32(dataEntry, ref tree));
+            int dataSize = checked((int)U32(dataEntry + 4, ref tree));
             section = image.GetSectionData(dataOffset);
             var resource = section.GetContent(0, dataSize).ToArray();
             byte[] key = Encoding.Unicode.GetBytes("VS_VERSION_INFO\0");

@@ -16,17 +16,17 @@ public partial class MainWindow
         {
             if (_game is null) throw new IOException("Не визначено клієнт гри для обліку встановлення.");
             var inventory = new UninstallInventory(_store);
-            var builtIn = await inventory.LoadAsync(_lifetime.Token);
+            var inventoryDocument = await inventory.LoadAsync(_lifetime.Token);
             // Paths are compared in full form and without regard to case, so the same game folder
             // written two ways still matches its stored installation.
-            var root = builtIn?.Installations.FirstOrDefault(item => string.Equals(Path.GetFullPath(item.GameRoot), Path.GetFullPath(_game.RootPath), StringComparison.OrdinalIgnoreCase));
+            var installation = inventoryDocument?.Installations.FirstOrDefault(item => string.Equals(Path.GetFullPath(item.GameRoot), Path.GetFullPath(_game.RootPath), StringComparison.OrdinalIgnoreCase));
             // A recovery file left in the patch folder takes priority: the interrupted install's
             // receipt is finished instead of recording a new one.
             if (File.Exists(Path.Combine(_game.PatchPath, ".renmeren-install-recovery.json")))
             {
                 await InstallRecovery.CompleteReceiptAsync(_game, _store, _lifetime.Token);
             }
-            else if (updateOnly && root?.Legacy != false)
+            else if (updateOnly && installation?.Legacy != false)
             {
                 await inventory.RecordLegacyAsync(_game, _lifetime.Token);
             }

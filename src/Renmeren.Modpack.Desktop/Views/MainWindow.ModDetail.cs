@@ -67,13 +67,13 @@ public partial class MainWindow : Window
             frame.Children.Add(_galleryBackdrop);
             frame.Children.Add(_gallery);
             frame.Children.Add(_imageStatus);
-            var square = InstallerPalette.Use(new Border { CornerRadius = new CornerRadius(10), ClipToBounds = true, Child = frame },
+            var galleryFrame = InstallerPalette.Use(new Border { CornerRadius = new CornerRadius(10), ClipToBounds = true, Child = frame },
                 (Border.BackgroundProperty, "GalleryBackground"));
             // The 19-pixel side columns leave room for the arrows only when there is more than one
             // screenshot to step through.
-            var square2 = new Grid { ColumnDefinitions = new ColumnDefinitions(mod.Screenshots.Count > 1 ? "19,*,19" : "0,*,0") };
-            Grid.SetColumn(square, 1);
-            square2.Children.Add(square);
+            var galleryColumns = new Grid { ColumnDefinitions = new ColumnDefinitions(mod.Screenshots.Count > 1 ? "19,*,19" : "0,*,0") };
+            Grid.SetColumn(galleryFrame, 1);
+            galleryColumns.Children.Add(galleryFrame);
             if (mod.Screenshots.Count > 1)
             {
                 var left = IconButton("left", ShowPreviousSlide);
@@ -81,14 +81,14 @@ public partial class MainWindow : Window
                 left.HorizontalAlignment = HorizontalAlignment.Left;
                 left.VerticalAlignment = VerticalAlignment.Center;
                 Grid.SetColumnSpan(left, 2);
-                square2.Children.Add(left);
+                galleryColumns.Children.Add(left);
                 var right = IconButton("right", ShowNextSlide);
                 right.Classes.Add("rightArrow");
                 right.HorizontalAlignment = HorizontalAlignment.Right;
                 right.VerticalAlignment = VerticalAlignment.Center;
                 Grid.SetColumn(right, 1);
                 Grid.SetColumnSpan(right, 2);
-                square2.Children.Add(right);
+                galleryColumns.Children.Add(right);
                 var dots = new StackPanel
                 {
                     Orientation = Avalonia.Layout.Orientation.Horizontal,
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
                 pause.Margin = new Thickness(12);
                 frame.Children.Add(pause);
             }
-            _detail.Children.Add(square2);
+            _detail.Children.Add(galleryColumns);
             // Started without awaiting; ShowSlideAsync handles its own errors and cancellation.
             _ = ShowSlideAsync(0);
             _slides.Start();

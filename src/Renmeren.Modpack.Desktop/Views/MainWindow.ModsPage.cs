@@ -214,8 +214,8 @@ public partial class MainWindow : Window
         if (!_updateMode) RequestInstallationPlan();
         // Selecting the first mod item fills the detail panel at once. Author headers are skipped
         // because they carry no CatalogMod tag.
-        var first2 = items.FirstOrDefault(i => i.Tag is CatalogMod);
-        if (first2 is not null) list.SelectedItem = first2;
+        var firstMod = items.FirstOrDefault(i => i.Tag is CatalogMod);
+        if (firstMod is not null) list.SelectedItem = firstMod;
     }
 
     private void UpdateCount()
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
             string[] selected = installed.Where(m => m.Role == "feature").Select(m => m.ModKey)
                 .OrderBy(x => x).ToArray();
             // Falls back to the last saved target path when no game is detected.
-            await _store.SaveAsync(selected, _game?.RootPath ?? _saved?.LastTargetPath, updatedAt: DateTimeOffset.UtcNow);
+            await _store.SaveAsync(selected, _game?.RootPath ?? _saved?.LastTargetPath, installedAt: DateTimeOffset.UtcNow);
             _saved = await _store.LoadAsync();
         }
         finally { _saveGate.Release(); }
