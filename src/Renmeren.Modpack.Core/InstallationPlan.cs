@@ -1,6 +1,6 @@
 namespace Renmeren.Modpack.Core;
 /// <summary>
-/// Summary of the changes.
+/// What an install of the mods needs: the files reused from the previous patch and the space on each volume.
 /// </summary>
 public sealed record InstallationPlan(
     GameInstallation Game,

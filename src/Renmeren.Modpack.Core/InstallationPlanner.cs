@@ -25,7 +25,7 @@ public static class InstallationPlanner
         var backups=new List<PreviousOwnedFile>();
         // Only non-legacy inventory entries that sit in an older patch folder are kept, and a
         // folder holding a recovery marker is skipped entirely.
-        if(recorded?.Legacy==false)foreach(var file in recorded.Files){ct.ThrowIfCancellationRequested();var path=Path.GetFullPath(Path.Combine(game.RootPath,file.RelativePath.Replace('/',Path.DirectorySeparatorChar)));if(TryOlderPath(game,path,out _)){EnsureSafePath(path);if(File.Exists(path)&&!File.Exists(Path.Combine(game.RootPath,"mods",GetPatch(game,path),".renmeren-install-recovery.json")))backups.Add(new(path,file.Sha256));}}
+        if(recorded?.Legacy==false)foreach(var file in recorded.Files){ct.ThrowIfCancellationRequested();var path=Path.GetFullPath(Path.Combine(game.RootPath,file.RelativePath.Replace('/',Path.DirectorySeparatorChar)));if(TryOlderPath(game,path,out _)){EnsureSafePath(path);if(File.Exists(path)&&!File.Exists(Path.Combine(game.RootPath,"mods",GetPatch(game,path),InstallRecovery.JournalFilename)))backups.Add(new(path,file.Sha256));}}
         GamePathSafety.EnsureNoReparseTree(game.PatchPath);
         var currentEmpty=!Directory.EnumerateFiles(game.PatchPath,"*",SearchOption.AllDirectories).Any(p=>p.EndsWith(".wotmod",StringComparison.OrdinalIgnoreCase));
         // The newest older patch that still holds owned files becomes the single source for reuse,

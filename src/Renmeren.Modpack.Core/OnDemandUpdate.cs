@@ -33,7 +33,7 @@ public sealed class OnDemandUpdate
         RequirePatch(game, expectedPatch);
         // A recovery marker means an earlier install was interrupted; it is finished before
         // scanning so the scan sees a consistent folder.
-        if (File.Exists(Path.Combine(game.PatchPath, ".renmeren-install-recovery.json")))
+        if (File.Exists(Path.Combine(game.PatchPath, InstallRecovery.JournalFilename)))
         {
             GameInstallationService.CheckNotRunning(game);
             await InstallRecovery.RecoverAsync(game, _store, ct).ConfigureAwait(false);
@@ -62,7 +62,7 @@ public sealed class OnDemandUpdate
         var game = GameInstallationService.Inspect(job.Game.RootPath, true);
         RequirePatch(game, job.Game.PatchPath);
         GameInstallationService.CheckNotRunning(game);
-        if (File.Exists(Path.Combine(game.PatchPath, ".renmeren-install-recovery.json"))) throw new IOException("Стан встановлення змінився. Запустіть оновлення повторно.");
+        if (File.Exists(Path.Combine(game.PatchPath, InstallRecovery.JournalFilename))) throw new IOException("Стан встановлення змінився. Запустіть оновлення повторно.");
         if (Signature(await ScanAsync(game, job.Catalog, ct).ConfigureAwait(false)) != job.Signature)
             throw new IOException("Установлені моди змінилися. Запустіть перевірку повторно.");
         foreach (var original in job.OriginalHashes)

@@ -24,7 +24,7 @@ internal sealed class MediaService : IDisposable
     public MediaService(string root)
     {
         _root = Path.Combine(root, "previews");
-        _cache = new PersistentMediaCache(Path.Combine(root, "media"), _http, 100L * 1024 * 1024, error => InstallerLog.Error("media-cache", error));
+        _cache = new PersistentMediaCache(Path.Combine(root, "media"), _http, PersistentMediaCache.DefaultMaximumBytes, error => InstallerLog.Error("media-cache", error));
     }
     public async Task UpdateCatalogAsync(CatalogDocument catalog, CancellationToken token)
     {

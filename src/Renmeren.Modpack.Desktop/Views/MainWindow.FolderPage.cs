@@ -137,10 +137,9 @@ public partial class MainWindow : Window
                 if (selected is null && _game is { PatchError: null } && !_games.Contains(_game)) _games = [.. _games, _game];
                 else if (selected is not null)
                 {
-                    var list = (selected.PatchError is null ? _games.Concat([selected]) : _games.Concat([selected]))
+                    _games = _games.Concat([selected])
                         .GroupBy(g => g.PatchPath, StringComparer.OrdinalIgnoreCase)
                         .Select(g => g.First()).ToArray();
-                    _games = list;
                 }
                 // The fallback chain prefers the newly resolved client, then a listed client with
                 // that root, then the current one, and only then builds a client from the raw

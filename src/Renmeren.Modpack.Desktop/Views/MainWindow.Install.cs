@@ -394,7 +394,7 @@ public partial class MainWindow : Window
             {
                 // The recovery receipt is finalised only if the install left its marker file in
                 // the target.
-                if (System.IO.File.Exists(System.IO.Path.Combine(_target, ".renmeren-install-recovery.json")))
+                if (System.IO.File.Exists(System.IO.Path.Combine(_target, InstallRecovery.JournalFilename)))
                 {
                     await InstallRecovery.CompleteReceiptAsync(_game!, _store, token);
                 }

@@ -22,7 +22,7 @@ public partial class MainWindow
             var installation = inventoryDocument?.Installations.FirstOrDefault(item => string.Equals(Path.GetFullPath(item.GameRoot), Path.GetFullPath(_game.RootPath), StringComparison.OrdinalIgnoreCase));
             // A recovery file left in the patch folder takes priority: the interrupted install's
             // receipt is finished instead of recording a new one.
-            if (File.Exists(Path.Combine(_game.PatchPath, ".renmeren-install-recovery.json")))
+            if (File.Exists(Path.Combine(_game.PatchPath, InstallRecovery.JournalFilename)))
             {
                 await InstallRecovery.CompleteReceiptAsync(_game, _store, _lifetime.Token);
             }

@@ -1,5 +1,3 @@
-#nullable enable
-
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
@@ -235,10 +233,9 @@ public partial class MainWindow
     {
         // Binary units with up to two decimals, e.g. 1610612736 bytes gives "1.5 ГБ" and 1536
         // gives "1.5 КБ"; below 1024 the raw byte count is shown.
-        string value = bytes >= 1073741824 ? $"{bytes / 1073741824.0:0.##} ГБ"
+        return bytes >= 1073741824 ? $"{bytes / 1073741824.0:0.##} ГБ"
             : bytes >= 1048576 ? $"{bytes / 1048576.0:0.##} МБ"
             : bytes >= 1024 ? $"{bytes / 1024.0:0.##} КБ" : $"{bytes} Б";
-        return value;
     }
 
     private void RenderReusePanel(InstallationPlan plan)
@@ -303,10 +300,10 @@ public partial class MainWindow
     {
         // A pending patch migration is finished first, before an interrupted install replacement
         // is examined.
-        if (System.IO.File.Exists(System.IO.Path.Combine(_store.Root, "patch-migration.json")))
+        if (System.IO.File.Exists(System.IO.Path.Combine(_store.Root, PatchMigration.JournalFilename)))
             await Task.Run(() => PatchMigration.RecoverAsync(game, _store, token), token);
         if (!System.IO.File.Exists(System.IO.Path.Combine(game.PatchPath,
-            ".renmeren-install-recovery.json"))) return;
+            InstallRecovery.JournalFilename))) return;
         // Recovery replaces game files, so a running client makes this throw before anything is
         // touched.
         GameInstallationService.CheckNotRunning(game, false);

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         {
             StackPanel container = new() { Spacing = 12, Margin = new(0, first ? 10 : 16, 0, 8) };
             if (!first)
-                container.Children.Add(Services.InstallerPalette.Use(new Border { Height = 1 },
+                container.Children.Add(InstallerPalette.Use(new Border { Height = 1 },
                     (Border.BackgroundProperty, "SeparatorBrush")));
             TextBlock groupName = Text(group.First().Developer?.Name ?? "Автор невідомий", 15, true);
             groupName.Classes.Add("muted");

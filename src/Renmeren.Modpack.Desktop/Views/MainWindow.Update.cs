@@ -231,7 +231,7 @@ public partial class MainWindow:Window
    _transferTotal!.Value=0;_transferPercent!.Text="0%";
    // A recovery file in the target means an earlier install was interrupted after commit, so it is
    // repaired in place rather than reinstalled over.
-   if(File.Exists(Path.Combine(_target,".renmeren-install-recovery.json")))
+   if(File.Exists(Path.Combine(_target,InstallRecovery.JournalFilename)))
     await transfer.RepairCommittedAsync(packages,_target,progress,token);
    else
     await transfer.InstallReinstallAsync(packages,_target,replacements,progress,token,retry.Update?InstallReceiptMode.Update:InstallReceiptMode.Full);
