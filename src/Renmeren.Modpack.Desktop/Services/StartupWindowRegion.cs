@@ -21,10 +21,10 @@ internal sealed class StartupWindowRegion : IDisposable
     {
         if (!OperatingSystem.IsWindows())
             throw new PlatformNotSupportedException();
-        var window_ = window.TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
-        if (window_ == IntPtr.Zero)
+        var handle = window.TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
+        if (handle == IntPtr.Zero)
             throw new InvalidOperationException("Startup window handle unavailable.");
-        var region = new StartupWindowRegion(window_);
+        var region = new StartupWindowRegion(handle);
         try
         {
             // Receives a copy of the current region; a zero result means the window had none, so
@@ -32,7 +32,7 @@ internal sealed class StartupWindowRegion : IDisposable
             region._previous = CreateRectRgn(0, 0, 0, 0);
             if (region._previous == IntPtr.Zero)
                 throw new Win32Exception();
-            if (GetWindowRgn(window_, region._previous) == 0)
+            if (GetWindowRgn(handle, region._previous) == 0)
             {
                 DeleteObject(region._previous);
                 region._previous = IntPtr.Zero;
@@ -42,7 +42,7 @@ internal sealed class StartupWindowRegion : IDisposable
                 throw new Win32Exception();
             // After a successful call the system owns the empty region, so it is deleted here only
             // when the call fails.
-            if (SetWindowRgn(window_, empty, false) == 0)
+            if (SetWindowRgn(handle, empty, false) == 0)
             {
                 // The error code is read before DeleteObject, which could overwrite it.
                 var error = Marshal.GetLastWin32Error();

@@ -79,13 +79,13 @@ public partial class StartupView : UserControl
         if (_deadline is null) return;
         // Rounds up so a remaining 0.2 s still shows 00:01; past the deadline it clamps to 0
         // instead of going negative.
-        var s = (long)Math.Max(0, Math.Ceiling((_deadline.Value - DateTimeOffset.UtcNow).TotalSeconds));
+        var seconds = (long)Math.Max(0, Math.Ceiling((_deadline.Value - DateTimeOffset.UtcNow).TotalSeconds));
         // Hours appear only from 3600 s; for example 3725 s shows 01:02:05, while 125 s shows
         // 02:05.
-        Countdown.Text = s >= 3600 ? $"{s / 3600:00}:{(s / 60) % 60:00}:{s % 60:00}" : $"{s / 60:00}:{s % 60:00}";
+        Countdown.Text = seconds >= 3600 ? $"{seconds / 3600:00}:{(seconds / 60) % 60:00}:{seconds % 60:00}" : $"{seconds / 60:00}:{seconds % 60:00}";
         // Stopping before raising the event fires the automatic recheck once per deadline, not on
         // every later tick.
-        if (s == 0) { _clock.Stop(); RetryRequested?.Invoke(); }
+        if (seconds == 0) { _clock.Stop(); RetryRequested?.Invoke(); }
     }
 
     public void ShowError()
