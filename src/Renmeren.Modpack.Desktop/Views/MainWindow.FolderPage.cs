@@ -22,27 +22,6 @@ public partial class MainWindow : Window
 {
     private void ShowFolderPage()
     {
-        Grid CleanupOption(string name, string title, string hint, bool selected, Action<bool> update)
-        {
-            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 12 };
-            var check = new CheckBox { Name = name, IsChecked = selected, VerticalAlignment = VerticalAlignment.Top,
-                                       Margin = new Thickness(0, 1, 0, 0) };
-            // A null (indeterminate) state is passed on as false.
-            check.IsCheckedChanged += (_, _) => update(check.IsChecked == true);
-            row.Children.Add(check);
-            var text = new StackPanel { Spacing = 5 };
-            text.Children.Add(Text(title, 16, true));
-            var hintLabel = Text(hint, 13, false);
-            hintLabel.Classes.Add("muted");
-            text.Children.Add(hintLabel);
-            // Tapping the title or hint toggles the check box, so the whole text area acts as its
-            // label.
-            text.Tapped += (_, _) => check.IsChecked = check.IsChecked != true;
-            Grid.SetColumn(text, 1);
-            row.Children.Add(text);
-            return row;
-        }
-
         // Pending plan, card and image work from other pages is cancelled and media stopped before
         // this page replaces PageHost, so late results cannot write into a page that is gone.
         _planRequest?.Cancel();
@@ -179,22 +158,22 @@ public partial class MainWindow : Window
 
         var cleanup = new StackPanel { Spacing = 16 };
         cleanup.Children.Add(Text("Перед встановленням", 18, true));
-        cleanup.Children.Add(CleanupOption("CleanCurrentPatch",
+        cleanup.Children.Add(Choice("CleanCurrentPatch",
             "Очистити папку поточного патча (рекомендовано)",
             "Видалити вміст поточного патча, mods/configs та папку mods у AppData.",
             _cleanBeforeInstall, v => { _cleanBeforeInstall = v; }));
-        cleanup.Children.Add(CleanupOption("CleanPreviousPatches", "Очистити попередні патчі",
+        cleanup.Children.Add(Choice("CleanPreviousPatches", "Очистити попередні патчі",
             "Видалити вміст папок усіх попередніх патчів.", _cleanPreviousPatches,
             v => _cleanPreviousPatches = v));
-        cleanup.Children.Add(CleanupOption("CleanGameLogs",
+        cleanup.Children.Add(Choice("CleanGameLogs",
             "Очистити логи гри (рекомендовано)",
             "Видалити всі файли *.log у папці гри.", _cleanGameLogs,
             v => { _cleanGameLogs = v; }));
-        var replayOption = CleanupOption("CleanReplays", "Видалити всі реплеї",
+        var replayOption = Choice("CleanReplays", "Видалити всі реплеї",
             _game is null ? "Оберіть клієнт, щоб визначити розмір реплеїв." : "Папка реплеїв (підраховуємо розмір…).",
             _cleanReplays, v => { _cleanReplays = v; });
         cleanup.Children.Add(replayOption);
-        // The hint label is the last TextBlock in the option's text panel, which CleanupOption
+        // The hint label is the last TextBlock in the option's text panel, which Choice
         // builds; the replay scan later overwrites it in place.
         var replayText = replayOption.Children.OfType<StackPanel>().Last().Children.OfType<TextBlock>().Last();
         // Any earlier scan is cancelled on every rebuild, because its label belongs to a page that

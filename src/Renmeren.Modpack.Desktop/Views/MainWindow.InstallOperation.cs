@@ -19,7 +19,7 @@ public partial class MainWindow
             var inventoryDocument = await inventory.LoadAsync(_lifetime.Token);
             // Paths are compared in full form and without regard to case, so the same game folder
             // written two ways still matches its stored installation.
-            var installation = inventoryDocument?.Installations.FirstOrDefault(item => string.Equals(Path.GetFullPath(item.GameRoot), Path.GetFullPath(_game.RootPath), StringComparison.OrdinalIgnoreCase));
+            var installation = inventoryDocument?.Installations.FirstOrDefault(IsCurrentGameGroup);
             // A recovery file left in the patch folder takes priority: the interrupted install's
             // receipt is finished instead of recording a new one.
             if (File.Exists(Path.Combine(_game.PatchPath, InstallRecovery.JournalFilename)))
